@@ -92,7 +92,7 @@ public static class AgentApi
     static PeerInfo? PeerOf(AgentRuntime rt, string id)
     {
         var c = rt.Config.Center;
-        return c is not null && c.Mode == ConnectionMode.Center && c.Confirmed && c.Peer.NodeId == id
+        return c is not null && c.Mode == ConnectionMode.CenterCallsAgent && c.Confirmed && c.Peer.NodeId == id
             ? c.Peer : null;
     }
 }

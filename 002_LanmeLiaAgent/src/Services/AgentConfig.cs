@@ -1,6 +1,7 @@
 using System.Text.Json.Serialization;
 
 using LanmeLia.Core.Models;
+using LanmeLia.Core.Services;
 namespace LanmeLia.Agent.Services;
 
 public class AgentConfig

@@ -241,7 +241,7 @@ public class AgentRuntime
         SaveState();
         // From here on the plan is already saved. This part only builds the log line: excluded
         // entries are left out, and unshared names are listed as skipped.
-        var scope = plan.Scope.Where(s => s.Mode != DbMode.Exclude).ToList();
+        var scope = plan.Scope.Where(s => s.Mode != DbMode.Skip).ToList();
         var skipped = scope.Where(s => !IsShared(s.Name)).Select(s => s.Name).ToList();
         var datasets = scope.Where(s => BackupChains.Of(s).Length > 0);
         AppLog.Info(L.F("Received plan v{0}: full at {1}, incremental every {2} min", "Nhận kế hoạch v{0}: full {1}, incremental mỗi {2} phút", plan.Version, plan.Schedule.FullAt, plan.Schedule.IncrementalEveryMinutes)
@@ -257,12 +257,12 @@ public class AgentRuntime
     {
         // Exclusion and sharing both filter the scope. mysql is added only when the scope is
         // non-empty, it is not already listed in any letter case, and the catalogue contains it.
-        var scope = plan.Scope.Where(s => s.Mode != DbMode.Exclude && IsShared(s.Name)).ToList();
+        var scope = plan.Scope.Where(s => s.Mode != DbMode.Skip && IsShared(s.Name)).ToList();
         // mysql holds the server's own metadata (users, grants); it is added whenever any database is backed up
         // and the server has it.
         if (scope.Count > 0 && !scope.Any(s => s.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase))
             && Catalog.Any(c => c.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase)))
-            scope.Add(new DbSelection { Name = "mysql", Mode = DbMode.Backup });
+            scope.Add(new DbSelection { Name = "mysql", Mode = DbMode.All });
         return scope;
     }
 

@@ -61,7 +61,7 @@ public class BackupEngine
             // Danh sách CSDL hoặc bảng đổi → bản Inc cũ không dùng lại được, phải FULL làm nền mới. So cả
             // tên CSDL lẫn tập bảng đã tắt.
             var scopeKey = string.Join(",", dbs.OrderBy(d => d, StringComparer.OrdinalIgnoreCase)) + "|" +
-                           string.Join(",", scope.Where(s => s.Mode == DbMode.Tables)
+                           string.Join(",", scope.Where(s => s.Mode == DbMode.Selected)
                                .SelectMany(s => s.Tables.Where(t => !t.Enabled).Select(t => s.Name + "." + t.Name))
                                .OrderBy(x => x, StringComparer.OrdinalIgnoreCase));
             // A chain with no stored key yet does not force a Full.
@@ -82,7 +82,7 @@ public class BackupEngine
             // Bảng đã bỏ tick → loại khỏi backup; bảng chỉ-Full cũng bị loại khỏi bản Inc.
             var excluded = new List<string>();
             // This runs after kind is final, so FullOnly tables are dropped only from Inc runs.
-            foreach (var s in scope.Where(s => s.Mode == DbMode.Tables))
+            foreach (var s in scope.Where(s => s.Mode == DbMode.Selected))
                 foreach (var t in s.Tables)
                     if (!t.Enabled || (kind == BackupKind.Incremental && t.FullOnly)) excluded.Add(s.Name + "." + t.Name);
             job.Databases = string.Join(", ", dbs);

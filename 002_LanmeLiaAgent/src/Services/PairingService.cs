@@ -16,7 +16,7 @@ public class PairingService
 
     // ---- Agent → Center (outbound) ----
 
-    public async Task<(bool Ok, string Message)> PairWithCenterAsync(string centerUrl, string code, CancellationToken ct)
+    public async Task<(bool Ok, string Message)> PairWithCenterAsync(string centerUrl, string code, CancellationToken ct = default)
     {
         centerUrl = centerUrl.Trim();
         if (!centerUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
@@ -64,10 +64,12 @@ public class PairingService
             _rt.Config.Center = new CenterLink
             {
                 Peer = resp.Peer,
-                Mode = ConnectionMode.AgentToCenter,
+                Mode = ConnectionMode.AgentCallsCenter,
                 CenterUrl = centerUrl,
                 PairedAt = DateTime.Now,
                 ConfirmCode = confirmCode,
+                // Nothing is sent to this Center until the codes are compared on the Pair page.
+                Confirmed = false,
                 LastContact = DateTime.Now
             };
             // The plan belongs to the previous Center, so it is dropped and written out along with
@@ -145,9 +147,10 @@ public class PairingService
             _rt.Config.Center = new CenterLink
             {
                 Peer = req.Peer,
-                Mode = ConnectionMode.CenterToAgent,
+                Mode = ConnectionMode.CenterCallsAgent,
                 PairedAt = DateTime.Now,
                 ConfirmCode = confirm,
+                Confirmed = false,
                 LastContact = DateTime.Now
             };
             _rt.State.Plan = null;

@@ -53,9 +53,9 @@ public class FilesStoreEditor : ComponentBase, IDisposable
     /// </summary>
     private static readonly (StoreKind Kind, string Label, string InfoEn, string InfoVi)[] Clouds =
     {
-        (StoreKind.CloudDrive, "Google Drive", "Keep a copy in your own Google Drive.",
+        (StoreKind.GoogleDrive, "Google Drive", "Keep a copy in your own Google Drive.",
             "Giữ bản sao trên Google Drive của bạn."),
-        (StoreKind.CloudOneDrive, "OneDrive", "Keep a copy in your own OneDrive.",
+        (StoreKind.OneDrive, "OneDrive", "Keep a copy in your own OneDrive.",
             "Giữ bản sao trên OneDrive của bạn."),
     };
     /// <summary>This set backs up several folders, so one folder is no
@@ -88,7 +88,7 @@ public class FilesStoreEditor : ComponentBase, IDisposable
         testResult = null;
         // Only local folders are checked automatically. A blank or whitespace-only path skips the
         // check, with the old result already cleared.
-        if (Store.Kind != StoreKind.LocalFolder || Store.Path.Trim().Length == 0) return;
+        if (Store.Kind != StoreKind.Folder || Store.Path.Trim().Length == 0) return;
         await TestAsync();
         // Needed because Browsed discards this task, so no event handler re-renders the component
         // after the check completes.
@@ -236,7 +236,7 @@ public class FilesStoreEditor : ComponentBase, IDisposable
         // A blank cloud folder name becomes DefaultFolderName only after a check. The check itself
         // ran with the blank name. With several folders the path stays blank.
         if (Store.IsCloudDrive && Store.Path.Trim().Length == 0 && !Many) Store.Path = DefaultFolderName;
-        testResult = probl ?? (Store.Kind == StoreKind.LocalFolder
+        testResult = probl ?? (Store.Kind == StoreKind.Folder
             ? L.T("This folder can be used", "Dùng được thư mục này")
             : L.T("Connected", "Kết nối được"));
         testing = false;
@@ -260,8 +260,8 @@ public class FilesStoreEditor : ComponentBase, IDisposable
             builder.AddAttribute(5, "type", "button");
             builder.AddAttribute(6, "class", "choice");
             builder.AddAttribute(7, "role", "radio");
-            builder.AddAttribute(8, "aria-checked", Checked(StoreKind.LocalFolder));
-            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetKind(StoreKind.LocalFolder)));
+            builder.AddAttribute(8, "aria-checked", Checked(StoreKind.Folder));
+            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetKind(StoreKind.Folder)));
             builder.OpenElement(10, "span");
             builder.AddAttribute(11, "class", "tile tone-green");
             builder.OpenComponent<Icon>(12);
@@ -360,8 +360,8 @@ public class FilesStoreEditor : ComponentBase, IDisposable
         builder.AddAttribute(69, "type", "button");
         builder.AddAttribute(70, "class", "choice");
         builder.AddAttribute(71, "role", "radio");
-        builder.AddAttribute(72, "aria-checked", Checked(StoreKind.Vault));
-        builder.AddAttribute(73, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetKind(StoreKind.Vault)));
+        builder.AddAttribute(72, "aria-checked", Checked(StoreKind.EvveRo));
+        builder.AddAttribute(73, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetKind(StoreKind.EvveRo)));
         builder.OpenElement(74, "span");
         builder.AddAttribute(75, "class", "tile tone-blue");
         builder.OpenComponent<Icon>(76);
@@ -434,7 +434,7 @@ public class FilesStoreEditor : ComponentBase, IDisposable
             builder.CloseElement();
         }
 
-        if (Store.Kind == StoreKind.LocalFolder)
+        if (Store.Kind == StoreKind.Folder)
         {
             builder.OpenElement(113, "div");
             builder.OpenElement(114, "label");
@@ -591,7 +591,7 @@ public class FilesStoreEditor : ComponentBase, IDisposable
                 else
                 {
                     builder.OpenElement(198, "p");
-                    builder.AddContent(199, Store.Kind == StoreKind.CloudDrive
+                    builder.AddContent(199, Store.Kind == StoreKind.GoogleDrive
                         ? L.T("LanmeLia only asks for access to the files it creates itself. It cannot see anything else in your Google Drive.",
                             "LanmeLia chỉ xin quyền với các tệp do chính nó tạo ra. Nó không xem được bất cứ thứ gì khác trong Google Drive của bạn.")
                         : L.T("LanmeLia only asks for its own app folder. It cannot see anything else in your OneDrive.",
@@ -684,7 +684,7 @@ public class FilesStoreEditor : ComponentBase, IDisposable
                 builder.AddComponentParameter(251, "Size", 16);
                 builder.CloseComponent();
                 // Shows where files will land, using the same name resolution as CloudWhere.
-                builder.AddContent(252, Store.Kind == StoreKind.CloudDrive
+                builder.AddContent(252, Store.Kind == StoreKind.GoogleDrive
                     ? L.F("Your files will be in: My Drive › LanmeLia › {0}",
                         "Tệp sẽ nằm ở: Drive của tôi › LanmeLia › {0}", CloudWhere)
                     : L.F("Your files will be in: OneDrive › Apps › LanmeLia › {0}",
@@ -814,7 +814,7 @@ public class FilesStoreEditor : ComponentBase, IDisposable
 
         // Local folders are checked automatically instead. Cloud drives get the button only once
         // signed in, because before that there is nothing to check.
-        if (Store.Kind != StoreKind.LocalFolder && (!Store.IsCloudDrive || Store.SecretProtected.Length != 0))
+        if (Store.Kind != StoreKind.Folder && (!Store.IsCloudDrive || Store.SecretProtected.Length != 0))
         {
             builder.OpenElement(333, "div");
             builder.AddAttribute(334, "class", "row");

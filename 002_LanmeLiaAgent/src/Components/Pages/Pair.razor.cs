@@ -216,8 +216,8 @@ public class Pair : LiveComponent
 
             __builder.OpenElement(89, "div");
             __builder.AddAttribute(90, "class", "v");
-            // Any mode other than AgentInitiated is labelled as Mode 2.
-            __builder.AddContent(91, peer.Mode == LanmeLia.Core.Models.ConnectionMode.AgentInitiated ? LanmeLia.Core.Services.L.T("Mode 1 · Agent calls the Center", "Cách 1 · Agent gọi ra Center") : LanmeLia.Core.Services.L.T("Mode 2 · Center calls the Agent", "Cách 2 · Center gọi vào Agent"));
+            // Any mode other than AgentCallsCenter is labelled as Mode 2.
+            __builder.AddContent(91, peer.Mode == LanmeLia.Core.Models.ConnectionMode.AgentCallsCenter ? LanmeLia.Core.Services.L.T("Mode 1 · Agent calls the Center", "Cách 1 · Agent gọi ra Center") : LanmeLia.Core.Services.L.T("Mode 2 · Center calls the Agent", "Cách 2 · Center gọi vào Agent"));
             __builder.CloseElement();
             __builder.CloseElement();
 

@@ -11,9 +11,6 @@ using static L;
 /// </summary>
 public class StageStepper : ComponentBase
 {
-    /// <summary>Tên bước + ghi chú phụ (tùy chọn).</summary>
-    public record StageStep(string Title, string? Sub = null);
-
     [Parameter] public IReadOnlyList<StageStep> Steps { get; set; } = [];
     /// <summary>Chỉ số bước đang chạy (−1: chưa bắt đầu, ≥ Steps.Count: mọi bước đã xong).</summary>
     [Parameter] public int Current { get; set; } = -1;
