@@ -349,7 +349,7 @@ public static class FileJobs
             }
             p.FileDone();
 
-            if (DateTime.UtcNow - lastCheckpoint >= opt.CheckpointInterval)
+            if (DateTime.UtcNow - lastCheckpoint >= opt.CheckpointEvery)
                 await CheckpointAsync(tok);
         }
 
@@ -608,5 +608,28 @@ public static class FileJobs
             p.FileDone();
         });
         return (restored, skipped);
+    }
+
+    /// <summary>
+    /// Puts a finished temporary copy in place. The copy it replaces is moved into archiveDir
+    /// (given a free name there), or overwritten when archiveDir is null.
+    /// </summary>
+    public static void PreserveAndSwap(string tmp, string dest, string? archiveDir)
+    {
+        if (archiveDir != null && File.Exists(dest))
+        {
+            Directory.CreateDirectory(archiveDir);
+            var name = Path.GetFileNameWithoutExtension(dest);
+            var ext = Path.GetExtension(dest);
+            var target = Path.Combine(archiveDir, name + ext);
+            for (int i = 1; File.Exists(target); i++) target = Path.Combine(archiveDir, $"{name} ({i}){ext}");
+            File.Move(dest, target);
+        }
+        File.Move(tmp, dest, true);
+    }
+
+    public static void DeleteQuietly(string path)
+    {
+        try { File.Delete(path); } catch { }
     }
 }

@@ -8,7 +8,7 @@ namespace LanmeLia.Core.Files;
 public interface IObjectStore
 {
     Task PutAsync(string key, byte[] data, CancellationToken ct);
-    Task<byte[]> GetAsync(string key, CancellationToken ct);
+    Task<byte[]?> GetAsync(string key, CancellationToken ct);
     Task<bool> ExistsAsync(string key, CancellationToken ct);
     Task DeleteAsync(string key, CancellationToken ct);
     IAsyncEnumerable<StoreObject> ListAsync(string prefix, CancellationToken ct);

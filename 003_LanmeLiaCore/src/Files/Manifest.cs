@@ -25,7 +25,7 @@ public static class VaultLayout
 
     /// <summary>Base object name for one backup job.</summary>
     public static string JobBase(string root, string agentId, JobRecord job) =>
-        AgentDir(root, agentId) + job.Time.ToString("yyyyMMdd_HHmm") + "_" + (job.Kind == JobKind.Full ? "full" : "inc") + "_" + job.JobId.ToString("00000") + ".sbe";
+        AgentDir(root, agentId) + job.Time.ToString("yyyyMMdd_HHmm") + "_" + (job.Kind == BackupKind.Full ? "full" : "inc") + "_" + job.JobId.ToString("00000") + ".sbe";
 
     /// <summary>
     /// Indexes are zero-padded to four digits, so 3 becomes ".0003". Values above 9999 just get

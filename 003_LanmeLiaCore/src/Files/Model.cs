@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.IO.Compression;
 using System.Security.Cryptography;
 
-using LanmeLia.Core.Storage;
 
 namespace LanmeLia.Core.Files
 {

@@ -248,7 +248,7 @@ public sealed class S3Store : IObjectStore
     {
         try
         {
-            return await ObjectStores.RetryAsync(async w =>
+            return await ObjectStores.RetryAsync<bool?>(async w =>
             {
                 var q = new SortedDictionary<string, string>(StringComparer.Ordinal) { ["object-lock"] = "" };
                 using var req = Build(HttpMethod.Get, "", q, null);

@@ -72,7 +72,7 @@ public static class ApiGuard
     /// peer. The peer record travels with the verdict, so a taken-out-and-put-back record cannot
     /// be attributed to the wrong identity.</summary>
     public static async Task<(ApiRequest? Req, IResult? Err)> ReadAsync(
-        HttpContext ctx, NodeIdentity me, Func<string, PeerInfo?> peerOf, long maxBody, bool encrypted)
+        HttpContext ctx, NodeIdentity me, Func<string, PeerInfo?> peerOf, long maxBody = ProtocolInfo.MaxJsonBody, bool encrypted = true)
     {
         var h = ctx.Request.Headers;
         string remote = ctx.Connection.RemoteIpAddress?.ToString() ?? "?";
@@ -170,7 +170,7 @@ public static class ApiGuard
 
     /// <summary>Front-gate the /api port with an in-flight cap per remote IP so one host cannot
     /// exhaust workers by opening many TCP connections. Other ports pass through uncapped.</summary>
-    public static void UseApiPort(WebApplication app, Func<int> apiPort, int maxPerIp = 64)
+    public static void UseApiPort(this WebApplication app, Func<int> apiPort, int maxPerIp = 64)
     {
         app.Use(async (ctx, next) =>
         {

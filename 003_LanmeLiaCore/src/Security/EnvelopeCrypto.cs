@@ -39,7 +39,7 @@ public static class EnvelopeCrypto
         public long PlainLength { get; set; }
     }
 
-    public static async Task EncryptFileAsync(string src, string dst, string recipientDhPubB64, IProgress<double>? progress, CancellationToken ct)
+    public static async Task EncryptFileAsync(string src, string dst, string recipientDhPubB64, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         using var eph = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         // The curve is taken from the imported SubjectPublicKeyInfo, not from Create's default.
@@ -96,7 +96,7 @@ public static class EnvelopeCrypto
         CryptographicOperations.ZeroMemory(key);
     }
 
-    public static async Task DecryptFileAsync(string src, string dst, NodeIdentity me, CancellationToken ct)
+    public static async Task DecryptFileAsync(string src, string dst, NodeIdentity me, CancellationToken ct = default)
     {
         using var in0 = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: Chunk, useAsync: true);
         var magic4 = new byte[4];

@@ -23,7 +23,7 @@ public sealed class SecureChannel
     /// <summary>The session channel with <paramref name="peer"/>, memoised until the peer re-pairs.</summary>
     public static SecureChannel For(NodeIdentity me, PeerInfo peer) => Cache.GetOrAdd(
         me.NodeId + "|" + peer.NodeId + "|" + peer.DhPub,
-        _ =>
+        key =>
         {
             using var other = ECDiffieHellman.Create();
             other.ImportSubjectPublicKeyInfo(Convert.FromBase64String(peer.DhPub), out _);

@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Json;
 using LanmeLia.Core.Net;
 using LanmeLia.Core.Services;
-using static LanmeLia.Core.Net.ObjectStores;
+using static LanmeLia.Core.Files.ObjectStores;
 
 namespace LanmeLia.Core.Files.Plain;
 

@@ -1,4 +1,3 @@
-using LanmeLia.Core.Engine;
 using LanmeLia.Core.Net;
 using LanmeLia.Core.Services;
 
@@ -94,9 +93,10 @@ public sealed class FolderTarget : IPlainTarget
                 // This is set after both streams are closed, because writing and closing would
                 // otherwise leave the copy time, not mtimeUtc.
                 File.SetLastWriteTimeUtc(tmp, mtimeUtc);
-                // The replaced version goes under ArchiveDir/archiveDay. PurgeArchiveAsync prunes
-                // those folders by their date names.
-                FileJobs.PreserveAndSwap(tmp, dest, Path.Combine(_root, ArchiveDir, archiveDay));
+                // The replaced version goes under ArchiveDir/archiveDay/<rel dir>, as on the cloud
+                // drives. PurgeArchiveAsync prunes those folders by their date names. No day: nothing is kept.
+                FileJobs.PreserveAndSwap(tmp, dest, archiveDay is null ? null
+                    : Path.Combine(_root, ArchiveDir, archiveDay, Path.GetDirectoryName(rel.Replace('/', Path.DirectorySeparatorChar)) ?? ""));
             }
             catch
             {

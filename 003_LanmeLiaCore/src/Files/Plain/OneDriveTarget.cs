@@ -70,7 +70,7 @@ public sealed class OneDriveTarget : CloudTarget
             if (p.Length == 0 || !_fresh.ContainsKey(DirOf(p)))
             {
                 using Resp probe = await CallAsync(HttpMethod.Get, Item(p) + "?$select=id,folder", null, ct,
-                                                   everyStatus: [404]);
+                                                   accept: [404]);
                 // Only a 404 goes on to creation.
                 if (probe.Status != HttpStatusCode.NotFound)
                 {
@@ -94,7 +94,7 @@ public sealed class OneDriveTarget : CloudTarget
                     ["folder"] = new Dictionary<string, object?>(),   // Graph expects the literal empty object {}
                     ["@microsoft.graph.conflictBehavior"] = "fail"
                 }),
-                ct, everyStatus: [409]);
+                ct, accept: [409]);
 
             if (created.Status == HttpStatusCode.Conflict)
             {
@@ -217,7 +217,7 @@ public sealed class OneDriveTarget : CloudTarget
                 JsonBody(new Dictionary<string, object?>
                 {
                     ["parentReference"] = new Dictionary<string, object?> { ["id"] = dest }
-                }), ct, everyStatus: [404, 409]);
+                }), ct, accept: [404, 409]);
         }
 
         // Opened after the move, so a file that cannot be read fails after archiving.
@@ -262,7 +262,7 @@ public sealed class OneDriveTarget : CloudTarget
     {
         using Resp arch = await CallAsync(HttpMethod.Get,
             Item(Join(Folder, "_lanmelia_old")) + "?$select=id", null, ct,
-            everyStatus: [404]);
+            accept: [404]);
         if (arch.Status == HttpStatusCode.NotFound) return 0;
 
         int removed = 0;
@@ -284,7 +284,7 @@ public sealed class OneDriveTarget : CloudTarget
             // Folders already deleted stay deleted if the pass is cancelled here.
             ct.ThrowIfCancellationRequested();
             using Resp gone = await CallAsync(HttpMethod.Delete, Graph + "/me/drive/items/" + Uri.EscapeDataString(oldId),
-                null, ct, everyStatus: [404]);
+                null, ct, accept: [404]);
             // A folder already gone (404) still counts as removed.
             removed++;
         }
