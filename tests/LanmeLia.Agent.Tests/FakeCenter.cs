@@ -26,7 +26,7 @@ public sealed class FakeCenter : IAsyncDisposable
     /// <summary>The Agent this Center trusts; set by pairing or by the test.</summary>
     public PeerInfo? Agent { get; set; }
     public AgentSyncResponse Reply { get; set; } = new();
-    public AgentStatus? LastStatus { get; private set; }
+    public AgentStatus? LastStatus { get; set; }
     /// <summary>Non-zero: every upload is refused with this status (402, 507).</summary>
     public int RefuseUploads { get; set; }
     public ConcurrentDictionary<int, MemoryStream> Parts { get; } = new();
