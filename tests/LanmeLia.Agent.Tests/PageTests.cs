@@ -24,7 +24,7 @@ public class PageTests(AgentHost host)
     public void Home_ShowsChecklistKpisHistoryAndLinkTrouble()
     {
         var rt = host.Rt;
-        host.Link(ConnectionMode.AgentCallsCenter, "http://127.0.0.1:1");
+        host.Link(ConnectionMode.CenterCallsAgent);
         rt.State.History.Add(new JobRecord { JobId = 4242, Time = DateTime.Now, Kind = BackupKind.Full, Ok = true, Databases = "shop", Message = "12 MB → 3 MB", Bytes = 3 << 20 });
         rt.LinkError = "connection refused";
         try
@@ -33,7 +33,7 @@ public class PageTests(AgentHost host)
             var page = ctx.Render<Home>();
             Assert.Contains("Connect database", page.Markup);
             Assert.Contains("Test Center", page.Markup);
-            Assert.Contains("Mode 1 · Agent calls out", page.Markup);
+            Assert.Contains("Mode 2 · Center calls in", page.Markup);
             Assert.Contains("Cannot reach the Center: connection refused", page.Markup);
             Assert.Contains("12 MB → 3 MB", page.Find("table").TextContent);
 
