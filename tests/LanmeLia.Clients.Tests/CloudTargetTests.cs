@@ -37,7 +37,7 @@ public class CloudTargetTests
     /// the next run replaces the small file with the old copy kept under a past day. Each pass uses
     /// a new target, as each run of the program does.
     /// </summary>
-    private static async Task WriteAndReadBackAsync(Func<CloudTarget> open)
+    private static async Task WriteAndReadBackAsync(Func<IPlainTarget> open)
     {
         var src = Directory.CreateTempSubdirectory("lanmelia-src-").FullName;
         var big = new byte[9 << 20];
