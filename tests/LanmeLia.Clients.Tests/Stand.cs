@@ -8,7 +8,7 @@ namespace LanmeLia.Clients.Tests;
 /// <summary>
 /// The stand-ins, started once in this process on a free loopback port, with the programs' own
 /// settings (oauth.json through LANMELIA_OAUTH, LANMELIA_TELEGRAM_API) pointed at them. Listings
-/// come two to a page so that every client walks its paging.
+/// come one to a page so that every client walks its paging.
 /// </summary>
 public static class Stand
 {
@@ -22,7 +22,7 @@ public static class Stand
     private static async Task<string> StartAsync()
     {
         var dir = Directory.CreateTempSubdirectory("lanmelia-clients-").FullName;
-        var app = StubServer.Build(["--port", "0", "--data", dir, "--account", Email + ":" + Password, "--page", "2"]);
+        var app = StubServer.Build(["--port", "0", "--data", dir, "--account", Email + ":" + Password, "--page", "1"]);
         await app.StartAsync();
         var b = app.Urls.First().TrimEnd('/');
         var oauth = Path.Combine(dir, "oauth.json");
