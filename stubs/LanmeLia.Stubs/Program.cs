@@ -3,7 +3,11 @@
 //   dotnet run --project stubs/LanmeLia.Stubs -- --port 5099 --data /tmp/stubs --account user@example.com:password
 using LanmeLia.Stubs;
 
-await StubServer.Build(args).RunAsync();
+var app = StubServer.Build(args);
+await app.StartAsync();
+// Kestrel's own start-up lines are below the log level kept, so say where we listen.
+Console.WriteLine("LanmeLia stand-ins listening on " + string.Join(", ", app.Urls));
+await app.WaitForShutdownAsync();
 
 namespace LanmeLia.Stubs
 {
