@@ -29,7 +29,7 @@ public static class AccountServer
                 ok = true,
                 entitled,
                 message = "",
-                reason = entitled ? "" : "This account has no paid plan for file copy: buy one on lanmelia.com.",
+                reason = entitled ? "" : "This account has no paid plan for file copy: buy one on the account portal.",
                 dbLicense = false,
                 agentsUsed = seated.Count,
                 agentsAllowed = seats,
