@@ -47,6 +47,13 @@ public class PairingTests(AgentHost host)
         Click(page, "confirm");
         Assert.True(host.Rt.Config.Center!.Confirmed);
         page.WaitForAssertion(() => Assert.Contains("Paired with Test Center", page.Markup));
+
+        // Unpairing takes two clicks.
+        Click(page, "Unpair");
+        Assert.NotNull(host.Rt.Config.Center);
+        Assert.Contains("Are you sure?", page.Markup);
+        page.FindAll("button").Last(b => b.TextContent.Contains("Unpair")).Click();
+        Assert.Null(host.Rt.Config.Center);
     }
 
     [Fact]
