@@ -9,7 +9,7 @@ namespace LanmeLia.Agent.Tests;
 public class BackupTests(AgentHost host)
 {
     [Fact]
-    public async Task Scheduler_RunsFullThenIncrementalIntoTheSpool()
+    public async Task Scheduler_RunsTheDueFullThenTheCommandedIncrementalIntoTheSpool()
     {
         var db = host.Db;
         var rt = host.Rt;
@@ -19,11 +19,11 @@ public class BackupTests(AgentHost host)
         Assert.Null(await rt.RefreshCatalogAsync());
         host.Link(ConnectionMode.CenterCallsAgent);
         foreach (var old in rt.Spool.List()) rt.Spool.Remove(old.JobId);
-        // Schedule off: only the Center's commands start a backup, on the scheduler's next tick.
-        Assert.True(rt.AcceptPlan(host.Sign(new Plan { Version = 20, Schedule = new Schedule { Enabled = false },
+        // No full yet, so the schedule's daily full is caught up on the scheduler's next tick;
+        // incrementals by time are off, so the next one only comes from the Center's command.
+        Assert.True(rt.AcceptPlan(host.Sign(new Plan { Version = 20, Schedule = new Schedule { FullAt = "00:00", IncrementalEveryMinutes = 0 },
             Scope = [new DbSelection { Name = "shop", Mode = DbMode.All }] })));
 
-        rt.EnqueueCommand("full");
         await AgentHost.Until(() => rt.Spool.List().Count == 1 || rt.State.LastError.Length > 0, 90, "full backup");
         Assert.Equal("", rt.State.LastError);
         var full = rt.Spool.List().Single();
