@@ -251,9 +251,10 @@ public partial class FileService : BackgroundService
                 jobs.RemoveAll(t => t.IsCompleted);
                 var due = new List<string>();
                 while (_runNow.TryDequeue(out var id)) due.Add(id);
+                // A set that never ran is due "now", so the clock is read after its next-run time.
+                due.AddRange(Config.FileSets.Where(s => s.Enabled && NextRun(s) <= DateTime.Now).Select(s => s.Id));
+                due.AddRange(Config.FileSubscriptions.Where(s => NextSync(s) <= DateTime.Now).Select(s => s.Id));
                 var now = DateTime.Now;
-                due.AddRange(Config.FileSets.Where(s => s.Enabled && NextRun(s) <= now).Select(s => s.Id));
-                due.AddRange(Config.FileSubscriptions.Where(s => NextSync(s) <= now).Select(s => s.Id));
                 foreach (var id in due.Distinct())
                 {
                     if (IsRunning(id)) continue;
