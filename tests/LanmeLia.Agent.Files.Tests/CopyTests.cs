@@ -126,7 +126,7 @@ public class CopyTests(FilesHost host)
             var resp = await center.PostJsonAsync<CenterSyncResponse>(me, url, "/api/v1/center/sync",
                 new CenterSyncRequest { Commands = [FileCommands.Run(set.Id)] }, default);
             var seen = resp.Status.FileSets.Single(s => s.Id == set.Id);
-            Assert.Equal(("Center docs", 2L), (seen.Name, seen.LiveFiles));
+            Assert.Equal(("Center docs", 2L, true), (seen.Name, seen.LiveFiles, seen.StoredBytes > 0));
             await FilesHost.Until(() => Files.Job(set.Id).LastRunAt != before && !Files.IsRunning(set.Id), 60, "run from the Center");
             Assert.Equal(1, Files.Job(set.Id).LastChanged);
 

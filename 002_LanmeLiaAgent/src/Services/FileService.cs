@@ -16,6 +16,8 @@ public class FileJobState
     public int LastChanged { get; set; }
     public int LastDeleted { get; set; }
     public CatalogStats Stats { get; set; } = new();
+    /// <summary>Encrypted sets: the bytes their data blocks take in the store.</summary>
+    public long StoredBytes { get; set; }
     public PruneResult? LastPrune { get; set; }
     /// <summary>Followed sets: the catalog time the local folder last matched.</summary>
     public DateTime? InSyncWith { get; set; }
@@ -362,7 +364,10 @@ public partial class FileService : BackgroundService
         var repo = await FileRepo.OpenAsync(Store(set.Store), set.Id, Key(set.Id), ct);
         RunResult r;
         using (var cache = new ChunkCache(ChunkCachePath(set.Id)))
+        {
             r = await FileJobs.BackupAsync(repo, set, cache, p, ct, Options());
+            Job(set.Id).StoredBytes = cache.StoredBytes;
+        }
         // The versions-to-keep setting is applied after each run, where cleanup may run here.
         if (set.KeepVersions > 0 && CanPruneLocally && r.Errors == 0)
         {
@@ -391,7 +396,7 @@ public partial class FileService : BackgroundService
                 LastNew = j.LastNew, LastChanged = j.LastChanged, LastDeleted = j.LastDeleted,
                 LiveFiles = j.Stats.LiveFiles, LiveBytes = j.Stats.LiveBytes, OldFiles = j.Stats.OldFiles, OldBytes = j.Stats.OldBytes,
                 OldVersions = j.Stats.OldVersions, OldVersionBytes = j.Stats.OldVersionBytes,
-                LastPrune = j.LastPrune,
+                StoredBytes = j.StoredBytes, LastPrune = j.LastPrune,
             };
         }).ToList();
         s.FileSyncs = Config.FileSubscriptions.Select(f =>
