@@ -78,7 +78,7 @@ public partial class FileService : BackgroundService
         }
     }
 
-    public void SaveState() { lock (_gate) JsonStore.Save(StatePath, State); }
+    private void SaveState() { lock (_gate) JsonStore.Save(StatePath, State); }
 
     /// <summary>Null while paused; a set that never ran is due now.</summary>
     public DateTime? NextRun(FileSetConfig set) =>
