@@ -47,7 +47,7 @@ public static class CenterApi
                 // The slice limit is 8 MiB plus 4096 bytes of headroom. The body is not hashed,
                 // which avoids hashing megabytes per slice.
                 var (parsed, err) = await ApiGuard.ReadAsync(ctx, rt.Identity,
-                    id => PeerOf(rt, id), maxBody: 8 * 1024 * 1024 + 4096, hashBody: false);
+                    id => PeerOf(rt, id), maxBody: 8 * 1024 * 1024 + 4096, encrypted: false);
                 if (parsed is null) return err!;
                 var agent = rt.GetAgent(parsed.Peer.NodeId)!;
                 if (license.Expired)
@@ -120,7 +120,7 @@ public static class CenterApi
 
         app.MapGet("/api/v1/mirror/file/{agentId}/{jobId:int}", async (HttpContext ctx, CenterRuntime rt, MirrorService mirror, string agentId, int jobId, long offset, int count) =>
         {
-            var (parsed, err) = await ApiGuard.ReadAsync(ctx, rt.Identity, mirror.PeerOf, maxBody: 1024, hashBody: false);
+            var (parsed, err) = await ApiGuard.ReadAsync(ctx, rt.Identity, mirror.PeerOf, maxBody: 1024, encrypted: false);
             if (parsed is null) return err!;
             var path = mirror.FileOf(agentId, jobId);
             if (path is null || offset < 0) return Results.NotFound();
@@ -177,9 +177,9 @@ public static class CenterApi
     private static PeerInfo? PeerOf(CenterRuntime rt, string nodeId)
     {
         var a = rt.GetAgent(nodeId);
-        // Only confirmed agents in Direct mode authenticate. For anyone else the request is
+        // Only confirmed agents that call the Center (mode 1) authenticate. For anyone else the request is
         // rejected before a handler runs.
-        return a is { Mode: ConnectionMode.Direct, Confirmed: true } ? a.Peer : null;
+        return a is { Mode: ConnectionMode.AgentCallsCenter, Confirmed: true } ? a.Peer : null;
     }
 }
 

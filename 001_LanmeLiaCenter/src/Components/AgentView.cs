@@ -12,7 +12,7 @@ public static class AgentView
     public static bool IsOnline(AgentRecord a) => a.LastSeen.HasValue && (DateTime.Now - a.LastSeen.Value).TotalMinutes < 5;
     public static long StoredBytes(AgentRecord a) => a.History.Where(h => h.StoredPath != null).Sum(h => h.Bytes);
     public static string ModeText(ConnectionMode m) =>
-        m == ConnectionMode.AgentPushes ? L.T("Mode 1 · Agent calls out", "Cách 1 · Agent gọi ra") : L.T("Mode 2 · Center calls in", "Cách 2 · Center gọi vào");
+        m == ConnectionMode.AgentCallsCenter ? L.T("Mode 1 · Agent calls out", "Cách 1 · Agent gọi ra") : L.T("Mode 2 · Center calls in", "Cách 2 · Center gọi vào");
 
     public static string ScheduleText(Plan p) => p.Schedule.Enabled
         ? (p.Schedule.IncrementalEveryMinutes <= 0
@@ -20,7 +20,7 @@ public static class AgentView
             : L.F("Full daily at {0} · incremental every {1} min", "Full hằng ngày lúc {0} · incremental mỗi {1} phút", p.Schedule.FullAt, p.Schedule.IncrementalEveryMinutes))
         : L.T("Schedule paused", "Lịch đang tạm dừng");
 
-    public static string Scope(AgentRecord a) => string.Join(", ", a.Plan.Scope.Where(s => s.Mode != DbMode.Exclude).Select(s => s.Name));
+    public static string Scope(AgentRecord a) => string.Join(", ", a.Plan.Scope.Where(s => s.Mode != DbMode.Skip).Select(s => s.Name));
 
     /// <summary>
     /// Order matters here. Confirmation and connectivity are checked before Busy or errors, so a
@@ -85,7 +85,7 @@ public static class AgentView
     }
 
     /// <summary>Has any database other than mysql been put in scope?</summary>
-    public static bool HasScope(AgentRecord a) => a.Plan.Scope.Any(s => s.Mode != DbMode.Exclude && !s.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase));
+    public static bool HasScope(AgentRecord a) => a.Plan.Scope.Any(s => s.Mode != DbMode.Skip && !s.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase));
 
     public record SetupStep(string Title, string Hint, bool Done, string Action);
 

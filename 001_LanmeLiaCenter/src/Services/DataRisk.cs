@@ -62,9 +62,9 @@ public static class DataRisk
     {
         // With cross-border off, the list is empty even when high-level databases exist.
         if (!rt.Config.Offsite.CrossBorder) return new List<string>();
-        // Scopes with DbMode.None are skipped. Entries read "agent · database".
+        // Scopes with DbMode.Skip are skipped. Entries read "agent · database".
         return rt.Agents.SelectMany(a => a.Plan.Scope
-                .Where(s => s.Mode != DbMode.None && Level(a, s.Name) >= Strict)
+                .Where(s => s.Mode != DbMode.Skip && Level(a, s.Name) >= Strict)
                 .Select(s => $"{a.Name} · {s.Name}"))
             .ToList();
     }

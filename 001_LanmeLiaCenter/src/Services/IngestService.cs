@@ -25,7 +25,7 @@ public class IngestService
         // Only the first 20 warnings are kept, each cleaned to 300 characters.
         status.Warnings = status.Warnings.Take(20).Select(w => AppLog.Clean(w, 300)).ToList();
         // A selection counts when it is not excluded and is not the built-in schema.
-        static bool On(DbSelection s) => s.Mode != DbMode.Exclude && !s.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase);
+        static bool On(DbSelection s) => s.Mode != DbMode.Skip && !s.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase);
         // Report data is also untrusted input: cap the number of rows one report may carry.
         status.Chains = status.Chains.Take(500).ToList();
         foreach (ChainStatus c in status.Chains)

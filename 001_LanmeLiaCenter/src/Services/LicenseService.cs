@@ -260,7 +260,7 @@ public class LicenseService
             string version = typeof(LicenseService).Assembly.GetName().Version?.ToString() ?? "1.0";
             string os = System.Runtime.InteropServices.RuntimeInformation.OSDescription;
             int agents = _rt.Agents.Count;
-            int dbs = _rt.Agents.Sum(a => a.Plan.Scope.Count(s => s.Mode != DbMode.File));
+            int dbs = _rt.Agents.Sum(a => a.Plan.Scope.Count(s => s.Mode != DbMode.Skip));
             int tables = _rt.Agents.Sum(a => a.Status.Catalog.Sum(c => c.Tables.Count));
             int stored = backups.Count;
             int last = jobs.Count(j => j.Ok && j.Time >= since);

@@ -138,8 +138,8 @@ public class MaintenanceService : BackgroundService
         _lastVerifyDay = DateTime.Today;
         foreach (var a in _rt.Agents)
         {
-            // File-mode entries and any database named mysql, in any case, are skipped.
-            foreach (var sel in a.Plan.Scope.Where(s => s.Mode != DbMode.File && !s.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase)))
+            // Skipped databases and any database named mysql, in any case, are skipped.
+            foreach (var sel in a.Plan.Scope.Where(s => s.Mode != DbMode.Skip && !s.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase)))
             {
                 int? through = a.PrepOrNull(BackupChains.Of(sel))?.ThroughJobId;
                 if (through is not { } jobId) continue;

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using LanmeLia.Core.Protocol;
 using LanmeLia.Core.Security;
 using LanmeLia.Core.Services;
 

@@ -107,7 +107,7 @@ public class PairingService
         me = _rt.Identity.ToPeer(_rt.Config.Name);
         myNonce = Pairing.NewNonce();
         confirmCode = Pairing.ConfirmCode(key, me, req.Peer);
-        rec = NewRecord(req.Peer, ConnectionMode.AgentToCenter, null, confirmCode);
+        rec = NewRecord(req.Peer, ConnectionMode.AgentCallsCenter, null, confirmCode);
         // Set only on this incoming path; PairWithAgentAsync does not update it.
         LastPaired = (rec.Name, confirmCode, DateTime.Now, rec.Id);
         AppLog.Ok(L.F("Agent {0} ({1}) paired · confirmation code {2} · waiting for confirmation on the Center",
@@ -124,7 +124,7 @@ public class PairingService
 
     /// <summary>Ghép cặp: Center gọi Agent (chiều cũ) bằng mã đang hiển thị trên Agent.</summary>
     public async Task<(bool Ok, string Message, string? ConfirmCode)> PairWithAgentAsync(
-        string agentUrl, string code, CancellationToken ct)
+        string agentUrl, string code, CancellationToken ct = default)
     {
         // This path checks slots before the agent's id is known, so a known agent being paired
         // again also needs a free slot.
@@ -164,7 +164,7 @@ public class PairingService
 
             // Cả hai phía cùng tính mã này — đối chiếu được bằng mắt trước khi bấm xác nhận
             var confirmCode = Pairing.ConfirmCode(key, me, resp.Peer);
-            var rec = NewRecord(resp.Peer, ConnectionMode.CenterToAgent, agentUrl, confirmCode);
+            var rec = NewRecord(resp.Peer, ConnectionMode.CenterCallsAgent, agentUrl, confirmCode);
             AppLog.Ok(L.F("Paired Agent {0} ({1}) · confirmation code {2}",
                 "Đã ghép Agent {0} ({1}) · mã xác nhận {2}", resp.Peer.Name, agentUrl, confirmCode), "pair");
             return (true, confirmCode, rec.Id);

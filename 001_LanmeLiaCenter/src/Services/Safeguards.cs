@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using LanmeLia.Core.Models;
-using LanmeLia.Core.Protocol;
 using LanmeLia.Core.Services;
 
 namespace LanmeLia.Center.Services;
@@ -113,7 +112,7 @@ public class Safeguards
     /// <summary>
     /// Either does it now or parks it for later. Returns true when it was applied right away.
     /// </summary>
-    public bool Request(string kind, string value)
+    public bool Request(string kind, string value = "")
     {
         var ch = new PendingChange { Kind = kind, Value = value };
 

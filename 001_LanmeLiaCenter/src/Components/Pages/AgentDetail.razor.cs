@@ -323,11 +323,11 @@ public partial class AgentDetail : LiveComponent
 		// A database is only confirmed out if the saved plan backs it up today. One ticked only in
 		// the draft is unticked without asking.
 		bool leaving = a is not null
-			&& a.Plan.Scope.Any(x => x.Name == s.Name && x.Mode != DbMode.None);
+			&& a.Plan.Scope.Any(x => x.Name == s.Name && x.Mode != DbMode.Skip);
 
 		if (!leaving)
 		{
-			s.Mode = DbMode.None;
+			s.Mode = DbMode.Skip;
 			Touch();
 			return;
 		}
@@ -354,7 +354,7 @@ public partial class AgentDetail : LiveComponent
 			return;
 		}
 
-		s.Mode = DbMode.None;
+		s.Mode = DbMode.Skip;
 		Touch();
 	}
 
@@ -375,7 +375,7 @@ public partial class AgentDetail : LiveComponent
 
 		// Only included databases with their own schedule are checked. An excluded database may
 		// keep an unparsable time.
-		foreach (DbSelection s in draftScope.Where(x => x.Mode != DbMode.None && x.OwnSchedule is not null))
+		foreach (DbSelection s in draftScope.Where(x => x.Mode != DbMode.Skip && x.OwnSchedule is not null))
 		{
 			if (Util.ParseHm(s.OwnSchedule!.FullAt) is null)
 			{
@@ -561,7 +561,7 @@ public partial class AgentDetail : LiveComponent
 			{
 				new UiFeedback.Row("Agent", a.Name),
 				new UiFeedback.Row(L.T("Type", "Loại"), what),
-				new UiFeedback.Row(L.T("Databases", "CSDL"), string.Join(", ", a.Plan.Scope.Where(s => s.Mode != DbMode.None && s.Name != "mysql").Select(s => s.Name))),
+				new UiFeedback.Row(L.T("Databases", "CSDL"), string.Join(", ", a.Plan.Scope.Where(s => s.Mode != DbMode.Skip && s.Name != "mysql").Select(s => s.Name))),
 				new UiFeedback.Row(L.T("Last contact", "Liên lạc gần nhất"), Fmt.Ago(a.LastSeen)),
 			},
 		}, async () =>

@@ -75,7 +75,7 @@ public partial class Report : LiveComponent
 
         foreach (var a in Rt.Agents.OrderBy(x => x.Name))
         {
-            foreach (var s in a.Plan.Scope.Where(x => x.Mode != DbMode.Excluded
+            foreach (var s in a.Plan.Scope.Where(x => x.Mode != DbMode.Skip
                          && !x.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase)))
             {
                 var chain = BackupChains.Of(s);

@@ -77,7 +77,7 @@ public class Restore : LiveComponent
 
     /// <summary>DB trong phạm vi kế hoạch của Agent, bỏ DB bị bỏ qua và DB hệ thống mysql.</summary>
     IEnumerable<string> Dbs => Agent?.Plan.Scope
-        .Where(s => s.Mode is not DbMode.Ignore)
+        .Where(s => s.Mode is not DbMode.Skip)
         .Where(s => s.Name != "mysql")
         .Select(s => s.Name) ?? Enumerable.Empty<string>();
 
