@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using LanmeLia.Core.Models;
 using LanmeLia.Core.Security;
 using LanmeLia.Core.Services;
 
@@ -12,4 +13,14 @@ public class MirrorIndex
 {
     public string CenterName { get; set; } = "";
     public List<MirrorAgent> Agents { get; set; } = new();
+}
+
+/// <summary>One Agent in the index: its encrypted settings snapshot (base64) and the jobs
+/// the main Center still holds, named by file only.</summary>
+public class MirrorAgent
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Snapshot { get; set; } = "";
+    public List<JobRecord> Jobs { get; set; } = new();
 }

@@ -8,6 +8,19 @@ using LanmeLia.Core.Services;
 
 namespace LanmeLia.Center.Services;
 
+/// <summary>The restore that is running now, as the Restore page and the Overview show it.</summary>
+public class RestoreProgress
+{
+    public RestoreRequest Request { get; set; } = new();
+    public string AgentName { get; set; } = "";
+    /// <summary>0–100.</summary>
+    public double Percent { get; set; }
+    public string Stage { get; set; } = "";
+    /// <summary>Finished steps, oldest first.</summary>
+    public List<string> Steps { get; set; } = new();
+    public DateTime StartedAt { get; set; } = DateTime.Now;
+}
+
 /// <summary>
 /// Verification restore on the Center's local MariaDB.
 /// Point-in-time: extract the chain of backups → mariabackup --prepare (merging increments) →
