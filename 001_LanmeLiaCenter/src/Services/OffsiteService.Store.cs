@@ -60,7 +60,7 @@ public partial class OffsiteService
 
     /// <summary>Delete off-site copies older than KeepDays whose lock has ended. In each chain the
     /// newest off-site full and everything after it stay, so the latest point is always restorable.</summary>
-    private async Task PruneAsync(IObjectStore store, OffsiteConfig c, CancellationToken ct)
+    internal async Task PruneAsync(IObjectStore store, OffsiteConfig c, CancellationToken ct)
     {
         var cutoff = DateTime.Now.AddDays(-c.KeepDays);
         int removed = 0;

@@ -61,7 +61,9 @@ public class PullService : BackgroundService
                         try
                         {
                             await SyncAsync(a, t);
-                            await PullSpoolAsync(a, t);
+                            // Same rule as the upload route, which answers 402: nothing is
+                            // received while the licence has expired.
+                            if (!_license.Expired) await PullSpoolAsync(a, t);
                         }
                         catch (Exception e) when (!t.IsCancellationRequested)
                         {
@@ -110,11 +112,8 @@ public class PullService : BackgroundService
 
     /// <summary>Download each spooled backup in resumable 8 MiB ranges, hand it to ingest, then
     /// let the Agent drop it.</summary>
-    private async Task PullSpoolAsync(AgentRecord a, CancellationToken ct)
+    internal async Task PullSpoolAsync(AgentRecord a, CancellationToken ct)
     {
-        // Same rule as the upload route, which answers 402: nothing is received while the licence
-        // has expired.
-        if (_license.Expired) return;
         var gate = _pulling.GetOrAdd(a.Id, _ => new SemaphoreSlim(1, 1));
         if (!await gate.WaitAsync(0, ct)) return;
         try
