@@ -34,4 +34,175 @@ public class ApiTests
         // The Agent port serves the API alone.
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(app.Api + "/login")).StatusCode);
     }
+
+    [Fact]
+    public async Task Agent_heartbeat_records_status_and_hands_out_plan_and_commands_once()
+    {
+        using var app = new CenterApp();
+        var rt = app.Get<CenterRuntime>();
+        var (a, id) = Harness.Agent(rt, ConnectionMode.AgentCallsCenter);
+        a.PendingCommands.Add("full");
+        rt.SaveAgent(a);
+        var cli = new SignedClient(id);
+        var center = rt.Identity.ToPeer("c");
+
+        var r = await cli.PostJsonAsync<AgentSyncResponse>(center, app.Api, "/api/v1/agent/sync",
+            new AgentSyncRequest { Status = new AgentStatus { Name = "db-renamed" } }, default);
+        Assert.Equal(a.Plan.Version, JsonStore.Deserialize<Plan>(r.Plan!.PlanJson)!.Version);
+        Assert.Equal(["full"], r.Commands);
+        Assert.Equal("db-renamed", rt.GetAgent(a.Id)!.Name);
+        Assert.NotNull(rt.GetAgent(a.Id)!.LastSeen);
+
+        // Once the Agent reports the plan's version, neither plan nor commands come again.
+        r = await cli.PostJsonAsync<AgentSyncResponse>(center, app.Api, "/api/v1/agent/sync",
+            new AgentSyncRequest { Status = new AgentStatus { PlanVersion = a.Plan.Version } }, default);
+        Assert.Null(r.Plan);
+        Assert.Empty(r.Commands);
+    }
+
+    [Fact]
+    public async Task Agent_routes_refuse_unpaired_unconfirmed_and_mode2_agents()
+    {
+        using var app = new CenterApp();
+        var rt = app.Get<CenterRuntime>();
+        var center = rt.Identity.ToPeer("c");
+        using var http = Plain();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync(app.Api + "/api/v1/agent/sync", new StringContent("{}"))).StatusCode);
+        foreach (var (mode, confirmed) in new[] { (ConnectionMode.AgentCallsCenter, false), (ConnectionMode.CenterCallsAgent, true) })
+        {
+            var (_, id) = Harness.Agent(rt, mode, confirmed: confirmed);
+            var e = await Assert.ThrowsAsync<HttpRequestException>(() => new SignedClient(id).PostJsonAsync<AgentSyncResponse>(
+                center, app.Api, "/api/v1/agent/sync", new AgentSyncRequest(), default));
+            Assert.StartsWith("401", e.Message);
+        }
+    }
+
+    [Fact]
+    public async Task Upload_is_refused_with_402_while_the_licence_is_refused()
+    {
+        using var app = new CenterApp();
+        var rt = app.Get<CenterRuntime>();
+        var (a, id) = Harness.Agent(rt, ConnectionMode.AgentCallsCenter);
+        var e = await Assert.ThrowsAsync<HttpRequestException>(() => new SignedClient(id).PutBytesAsync(
+            rt.Identity.ToPeer("c"), app.Api, "/api/v1/agent/upload/1?offset=0&total=4", new byte[4], 4, default));
+        Assert.StartsWith("402", e.Message);
+        Assert.False(File.Exists(app.Get<IngestService>().PartPath(a, 1)));
+    }
+
+    [Fact]
+    public async Task Complete_stores_a_received_backup_addressed_to_this_center_and_refuses_a_foreign_one()
+    {
+        using var app = new CenterApp(c => c.AutoPrepare = false);
+        var rt = app.Get<CenterRuntime>();
+        var ingest = app.Get<IngestService>();
+        var (a, id) = Harness.Agent(rt, ConnectionMode.AgentCallsCenter);
+        var center = rt.Identity.ToPeer("c");
+        var cli = new SignedClient(id);
+
+        async Task<SpoolItem> Part(int job, string recipientDh)
+        {
+            var src = Path.GetTempFileName();
+            await File.WriteAllTextAsync(src, "backup bytes " + job);
+            await EnvelopeCrypto.EncryptFileAsync(src, ingest.PartPath(a, job), recipientDh);
+            var part = ingest.PartPath(a, job);
+            return new SpoolItem { JobId = job, Kind = BackupKind.Full, Time = DateTime.Now, EncBytes = new FileInfo(part).Length, EncSha256 = await Util.Sha256FileAsync(part, default) };
+        }
+
+        var ok = await cli.PostJsonAsync<SimpleResult>(center, app.Api, "/api/v1/agent/complete/7", await Part(7, rt.Identity.DhPub), default);
+        Assert.True(ok.Ok, ok.Message);
+        var job = Assert.Single(rt.GetAgent(a.Id)!.History);
+        Assert.True(File.Exists(job.StoredPath));
+        Assert.EndsWith("_full_00007.sbe", job.StoredPath);
+
+        // Sealed for another machine: never stored.
+        var bad = await cli.PostJsonAsync<SimpleResult>(center, app.Api, "/api/v1/agent/complete/8", await Part(8, id.DhPub), default);
+        Assert.False(bad.Ok);
+        Assert.Single(rt.GetAgent(a.Id)!.History);
+        // The job in the body must be the one in the route.
+        var wrong = await Assert.ThrowsAsync<HttpRequestException>(() => cli.PostJsonAsync<SimpleResult>(center, app.Api, "/api/v1/agent/complete/9", new SpoolItem { JobId = 10 }, default));
+        Assert.StartsWith("400", wrong.Message);
+    }
+
+    [Fact]
+    public async Task Pairing_route_checks_the_code_and_refuses_new_agents_without_a_free_slot()
+    {
+        using var app = new CenterApp(c => c.PublicAddress = "127.0.0.1");
+        var rt = app.Get<CenterRuntime>();
+        var (known, knownId) = Harness.Agent(rt, ConnectionMode.CenterCallsAgent);
+        var code = rt.NewPairCode();
+        using var http = Plain();
+
+        async Task<PairResponse> Pair(NodeIdentity who, string withCode)
+        {
+            var me = who.ToPeer("agent-x");
+            var nonce = Pairing.NewNonce();
+            var key = Pairing.DeriveKey(withCode, nonce);
+            var req = new PairRequest { Role = "agent", Peer = me, Nonce = nonce, Proof = Pairing.RequestProof(key, "agent", me, nonce) };
+            var res = await http.PostAsync(app.Api + "/api/v1/pair", new StringContent(JsonStore.Serialize(req), System.Text.Encoding.UTF8, "application/json"));
+            return JsonStore.Deserialize<PairResponse>(await res.Content.ReadAsStringAsync())!;
+        }
+
+        var stranger = NodeIdentity.LoadOrCreate(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        Assert.Contains("slots", (await Pair(stranger, code)).Message);
+        Assert.Equal("Wrong pairing code", (await Pair(knownId, "ABCDEFGH")).Message);
+        // A known Agent pairs again with the right code: mode 1 now, waiting for confirmation.
+        var ok = await Pair(knownId, code);
+        Assert.True(ok.Ok, ok.Message);
+        var rec = rt.GetAgent(known.Id)!;
+        Assert.Equal(rec.ConfirmCode, ok.ConfirmCode);
+        Assert.Equal(ConnectionMode.AgentCallsCenter, rec.Mode);
+        Assert.False(rec.Confirmed);
+        Assert.False(rt.CodeValid);
+    }
+
+    [Fact]
+    public async Task Standby_pairs_reads_the_index_and_downloads_a_backup_once_confirmed()
+    {
+        using var app = new CenterApp(c => c.AutoPrepare = false);
+        var rt = app.Get<CenterRuntime>();
+        var mirror = app.Get<MirrorService>();
+        var (a, _) = Harness.Agent(rt, ConnectionMode.AgentCallsCenter);
+        var file = Path.Combine(rt.AgentDir(a.Id), "20260101_0100_full_00003.sbe");
+        await File.WriteAllBytesAsync(file, Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray());
+        a.History.Add(new JobRecord { JobId = 3, Kind = BackupKind.Full, Ok = true, StoredPath = file, Bytes = 3000, Time = DateTime.Now });
+        rt.SaveAgent(a);
+
+        var standby = NodeIdentity.LoadOrCreate(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        var me = standby.ToPeer("standby");
+        var code = mirror.NewCode();
+        var nonce = Pairing.NewNonce();
+        var key = Pairing.DeriveKey(code, nonce);
+        var req = new PairRequest { Role = "mirror", Peer = me, Nonce = nonce, Proof = Pairing.RequestProof(key, "mirror", me, nonce) };
+        var cli = new SignedClient(standby);
+        var res = await cli.PostPlainAsync<PairResponse>(app.Api, "/api/v1/mirror/pair", req, default);
+        Assert.True(res.Ok, res.Message);
+        Assert.Equal(Pairing.ConfirmCode(key, res.Peer, me), res.ConfirmCode);
+
+        // Unconfirmed: refused. Confirmed on the main Center: served.
+        await Assert.ThrowsAsync<HttpRequestException>(() => cli.PostJsonAsync<MirrorIndex>(res.Peer, app.Api, "/api/v1/mirror/index", new { }, default));
+        mirror.Confirm(me.NodeId);
+        var index = await cli.PostJsonAsync<MirrorIndex>(res.Peer, app.Api, "/api/v1/mirror/index", new { }, default);
+        var ma = Assert.Single(index.Agents);
+        Assert.Equal(a.Id, ma.Id);
+        Assert.NotEmpty(ma.Snapshot);
+        Assert.Equal("20260101_0100_full_00003.sbe", Assert.Single(ma.Jobs).StoredPath);
+
+        var part = await cli.GetBytesAsync(res.Peer, app.Api, $"/api/v1/mirror/file/{a.Id}/3?offset=1000&count=1500", default);
+        Assert.Equal((await File.ReadAllBytesAsync(file)).Skip(1000).Take(1500), part);
+    }
+
+    [Fact]
+    public async Task Recovery_kit_link_is_never_served_outside_a_signed_in_ui_session_and_is_single_use()
+    {
+        using var app = new CenterApp();
+        var rt = app.Get<CenterRuntime>();
+        var kit = RecoveryKit.Export(rt.Identity, rt.Config.Name, "", "long enough pw");
+        var t = Api.KitTickets.Put(kit);
+        using var http = Plain();
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(app.Api + "/recovery-kit/" + t)).StatusCode);
+        Assert.Equal("/login", (await http.GetAsync(app.Ui + "/recovery-kit/" + t)).Headers.Location?.ToString());
+        // Past the sign-in (and the licence), the ticket opens once.
+        Assert.Equal(kit, Api.KitTickets.Take(t));
+        Assert.Null(Api.KitTickets.Take(t));
+    }
 }
