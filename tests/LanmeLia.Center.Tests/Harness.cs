@@ -19,13 +19,24 @@ namespace LanmeLia.Center.Tests;
 
 static class Harness
 {
+    static readonly Lazy<string> StubBase = new(() =>
+    {
+        var app = LanmeLia.Stubs.StubServer.Build(["--port", "0", "--data", Directory.CreateTempSubdirectory("lanmelia-ct-stubs-").FullName]);
+        app.StartAsync().GetAwaiter().GetResult();
+        return app.Urls.First().TrimEnd('/');
+    });
+
+    /// <summary>The stand-ins (stubs/), started once in this process on a free loopback port.</summary>
+    public static string Stubs => StubBase.Value;
+
     /// <summary>A fresh data folder for this test; returns the Center's root in it.</summary>
     public static string NewData()
     {
         var d = Path.Combine(Path.GetTempPath(), "lanmelia-ct-" + Guid.NewGuid().ToString("N")[..10]);
         Environment.SetEnvironmentVariable("LANMELIA_DATA", d);
-        // Nothing answers here, so the licence stays refused and no test waits on a network.
-        Environment.SetEnvironmentVariable("LANMELIA_LICENSE_SERVER", "http://127.0.0.1:" + FreePort());
+        // The licence stand-in always refuses; Telegram goes to its stand-in too.
+        Environment.SetEnvironmentVariable("LANMELIA_LICENSE_SERVER", Stubs + "/lanmelia");
+        Environment.SetEnvironmentVariable("LANMELIA_TELEGRAM_API", Stubs + "/telegram");
         L.Set("en");
         var root = DataPaths.Init("center");
         AppLog.Configure(DataPaths.Dir("logs"));
@@ -81,6 +92,7 @@ static class Harness
     public static async Task<UiFeedback.Result> Confirm(BunitContext ctx)
     {
         var ui = ctx.Services.GetRequiredService<UiFeedback>();
+        for (int i = 0; i < 100 && ui.Dialog is null; i++) await Task.Delay(50);
         if (ui.Current == UiFeedback.Phase.Confirm) await ui.ConfirmAsync();
         for (int i = 0; i < 100 && ui.Outcome is null; i++) await Task.Delay(50);
         return ui.Outcome!;

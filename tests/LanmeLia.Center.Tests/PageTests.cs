@@ -88,10 +88,17 @@ public class PageTests
         var t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Re-prepare")).Click());
         var r = await Harness.Confirm(ctx);
         Assert.Equal("Cannot re-prepare", r.Title);
-
         ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
-        page.FindAll("button[role=tab]").First(b => b.TextContent.Contains("History")).Click();
-        Assert.Contains("#2", page.Markup);
+
+        // Fetching back needs an off-site copy.
+        a.History[0].StoredPath = null;
+        a.History[0].OffsiteAt = DateTime.Now;
+        rt.SaveAgent(a);
+        Assert.Equal((false, "This backup has no off-site copy"), await ctx.Services.GetRequiredService<OffsiteService>().FetchAsync(a.Id, 3));
+        await page.InvokeAsync(() => page.FindAll("button[role=tab]").First(b => b.TextContent.Contains("History")).Click());
+        t = page.InvokeAsync(() => page.FindAll("button.linkbtn").First(b => b.TextContent.Contains("Fetch back")).Click());
+        r = await Harness.Confirm(ctx);
+        Assert.Equal("Could not fetch", r.Title);
     }
 
     [Fact]
@@ -133,7 +140,7 @@ public class PageTests
     }
 
     [Fact]
-    public async Task Protection_holds_lowering_changes_and_makes_kits_and_mirror_codes()
+    public void Protection_holds_lowering_changes_and_makes_kits_and_mirror_codes()
     {
         using var ctx = Harness.Pages(out var rt);
         var page = ctx.Render<Protection>();
@@ -149,8 +156,7 @@ public class PageTests
 
         page.Find("#k1").Change("a long kit password");
         page.Find("#k2").Change("a long kit password");
-        var t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Create the recovery kit")).Click());
-        await Harness.Confirm(ctx);
+        page.FindAll("button").First(b => b.TextContent.Contains("Create the recovery kit")).Click();
         var link = page.WaitForElement("a[href^='/recovery-kit/']").GetAttribute("href")!;
         Assert.NotNull(Api.KitTickets.Take(link["/recovery-kit/".Length..]));
     }
@@ -183,8 +189,33 @@ public class PageTests
         Assert.False((await Harness.Confirm(ctx)).Ok);
         ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
 
+        ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
+
+        // Telegram through its stand-in: the message arrives in the chat.
+        page.Find("#tt").Change("123456:test-token");
+        page.Find("#tc").Change("4242");
         t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Send test message")).Click());
+        Assert.True((await Harness.Confirm(ctx)).Ok);
+        var sent = await new HttpClient().GetStringAsync(Harness.Stubs + "/telegram/stub/messages?chat_id=4242");
+        Assert.Contains("renamed-center: test message OK", sent);
+    }
+
+    [Fact]
+    public async Task License_page_shows_the_servers_refusal_and_the_center_stays_locked()
+    {
+        using var ctx = Harness.Pages(out var rt);
+        var page = ctx.Render<License>();
+        var t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("trial")).Click());
+        var r = await Harness.Confirm(ctx);
+        Assert.False(r.Ok);
+        Assert.True(ctx.Services.GetRequiredService<LicenseService>().Expired);
+        Assert.Equal("", rt.Config.License.Token);
+
+        page.Find("#lk").Change("LMC-TEST-KEY");
+        ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
+        t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Activate")).Click());
         Assert.False((await Harness.Confirm(ctx)).Ok);
+        Assert.Equal("", rt.Config.License.Key);
     }
 
     [Fact]
