@@ -42,6 +42,7 @@ public class ApiTests
         var rt = app.Get<CenterRuntime>();
         var (a, id) = Harness.Agent(rt, ConnectionMode.AgentCallsCenter);
         a.PendingCommands.Add("full");
+        a.LateAlertSentAt = DateTime.Now.AddHours(-3);
         rt.SaveAgent(a);
         var cli = new SignedClient(id);
         var center = rt.Identity.ToPeer("c");
@@ -52,6 +53,8 @@ public class ApiTests
         Assert.Equal(["full"], r.Commands);
         Assert.Equal("db-renamed", rt.GetAgent(a.Id)!.Name);
         Assert.NotNull(rt.GetAgent(a.Id)!.LastSeen);
+        // Heard from again: the next silence raises a new lost-contact alert.
+        Assert.Null(rt.GetAgent(a.Id)!.LateAlertSentAt);
 
         // Once the Agent reports the plan's version, neither plan nor commands come again.
         r = await cli.PostJsonAsync<AgentSyncResponse>(center, app.Api, "/api/v1/agent/sync",

@@ -37,6 +37,7 @@ public class IngestService
         if (status.Spool.Count > 500) status.Spool = status.Spool.Take(500).ToList();
         a.Status = status;
         a.LastSeen = DateTime.Now;
+        a.LateAlertSentAt = null;
         a.LastLinkError = "";
 
         // A heartbeat also carries what the Agent is sharing right now; merge it into the plan's scope.

@@ -113,8 +113,8 @@ public class MaintenanceService : BackgroundService
             // An Agent never seen is measured from its pairing time.
             DateTime last = a.LastSeen ?? a.PairedAt;
             if ((DateTime.Now - last).TotalMinutes < _rt.Config.LateAlertMinutes) continue;
-            // Only while LateAlertSentAt is null, which this code never clears, so one silence
-            // raises one alert instead of one each minute.
+            // Only while LateAlertSentAt is null; IngestService clears it when the Agent is heard
+            // from again, so one silence raises one alert instead of one each minute.
             if (a.LateAlertSentAt == null)
             {
                 // Saved before sending, so a failing alert is not resent every minute.

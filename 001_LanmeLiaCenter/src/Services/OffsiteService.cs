@@ -122,7 +122,7 @@ public partial class OffsiteService : BackgroundService
     /// <summary>Try now instead of waiting for the next pass.</summary>
     public void Kick() => _pauseUntil = DateTime.MinValue;
 
-    private async Task RunOnceAsync(CancellationToken ct)
+    internal async Task RunOnceAsync(CancellationToken ct)
     {
         // A fetch or rebuild in progress holds _busy, and this pass waits for it.
         await _busy.WaitAsync(ct);
