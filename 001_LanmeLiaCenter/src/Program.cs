@@ -64,7 +64,7 @@ internal class Program
             var password = Environment.GetEnvironmentVariable("LANMELIA_KIT_PASSWORD") ?? Console.ReadLine() ?? "";
             var (ok, message) = RecoveryKit.Import(System.IO.File.ReadAllText(args[1]), password,
                 DataPaths.File("center.identity.json"));
-            // On success, message is the Center name printed in the confirmation line.
+            // On success, message is the kit's machine ID, printed in the confirmation line.
             if (ok)
             {
                 Audit.Write("kit-imported", message);

@@ -102,13 +102,17 @@ public class PageTests
     }
 
     [Fact]
-    public void AddAgent_shows_the_address_for_mode1_and_keeps_pairing_shut_without_a_licence()
+    public async Task AddAgent_shows_the_address_for_mode1_and_keeps_pairing_shut_without_a_licence()
     {
         using var ctx = Harness.Pages(out var rt);
         rt.Config.PublicAddress = "backup.example.lan";
         var page = ctx.Render<AddAgent>();
         Assert.Contains("backup.example.lan:" + rt.Config.AgentPort, page.Markup);
         Assert.All(page.FindAll("button.primary"), b => Assert.True(b.HasAttribute("disabled")));
+        // Mode 2 refuses every pairing while no slot is free, before calling the Agent.
+        var (ok, msg, _) = await ctx.Services.GetRequiredService<PairingService>().PairWithAgentAsync("127.0.0.1:1", "ABCDEFGH");
+        Assert.False(ok);
+        Assert.Contains("slots", msg);
     }
 
     [Fact]
