@@ -188,7 +188,7 @@ public class PageTests
         Assert.True(r.Ok, r.Detail);
         Assert.Equal("renamed-center", JsonStore.Load<CenterConfig>(CenterRuntime.ConfigPath).Name);
 
-        page.Find("#lp").Change(Harness.FreePort().ToString());
+        await page.InvokeAsync(() => page.Find("#lp").Change(Harness.FreePort().ToString()));
         t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Test connection")).Click());
         Assert.False((await Harness.Confirm(ctx)).Ok);
         ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
@@ -196,8 +196,8 @@ public class PageTests
         ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
 
         // Telegram through its stand-in: the message arrives in the chat.
-        page.Find("#tt").Change("123456:test-token");
-        page.Find("#tc").Change("4242");
+        await page.InvokeAsync(() => page.Find("#tt").Change("123456:test-token"));
+        await page.InvokeAsync(() => page.Find("#tc").Change("4242"));
         t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Send test message")).Click());
         Assert.True((await Harness.Confirm(ctx)).Ok);
         var sent = await new HttpClient().GetStringAsync(Harness.Stubs + "/telegram/stub/messages?chat_id=4242");
@@ -215,7 +215,7 @@ public class PageTests
         Assert.True(ctx.Services.GetRequiredService<LicenseService>().Expired);
         Assert.Equal("", rt.Config.License.Token);
 
-        page.Find("#lk").Change("LMC-TEST-KEY");
+        await page.InvokeAsync(() => page.Find("#lk").Change("LMC-TEST-KEY"));
         ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
         t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Activate")).Click());
         Assert.False((await Harness.Confirm(ctx)).Ok);
