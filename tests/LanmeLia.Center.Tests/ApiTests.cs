@@ -195,6 +195,35 @@ public class ApiTests
     }
 
     [Fact]
+    public async Task Standby_copies_the_main_centers_backups_and_takes_over_once_it_holds_the_main_key()
+    {
+        // After --import-kit the standby holds the main Center's key, so one Center plays both
+        // ends here: it mirrors itself over its own Agent port, then takes over from that copy.
+        using var app = new CenterApp(c => c.AutoPrepare = false);
+        var rt = app.Get<CenterRuntime>();
+        var mirror = app.Get<MirrorService>();
+        var (a, _) = Harness.Agent(rt, ConnectionMode.AgentCallsCenter);
+        var file = Path.Combine(rt.AgentDir(a.Id), "20260101_0100_full_00003.sbe");
+        await File.WriteAllTextAsync(file, "stored backup");
+        a.History.Add(new JobRecord { JobId = 3, Kind = BackupKind.Full, Ok = true, StoredPath = file, Bytes = 13, Time = DateTime.Now, Sha256 = await Util.Sha256FileAsync(file, default) });
+        rt.SaveAgent(a);
+        var me = rt.Identity.ToPeer(rt.Config.Name);
+        rt.Config.MirrorPeers.Add(new MirrorPeer { Peer = me, Confirmed = true });
+        var source = new MirrorSource { Peer = me, Url = app.Api, Confirmed = true };
+        rt.Config.MirrorSources.Add(source);
+
+        await mirror.SyncAsync(source, default);
+        Assert.Equal((1, 1), (source.Agents, source.Files));
+
+        rt.RemoveAgent(a.Id);
+        File.Delete(file);
+        Assert.Equal((1, 1, ""), mirror.TakeOver(source));
+        var back = rt.GetAgent(a.Id)!;
+        Assert.Equal("stored backup", await File.ReadAllTextAsync(Assert.Single(back.History).StoredPath!));
+        Assert.Empty(rt.Config.MirrorSources);
+    }
+
+    [Fact]
     public async Task Recovery_kit_link_is_never_served_outside_a_signed_in_ui_session_and_is_single_use()
     {
         using var app = new CenterApp();

@@ -261,7 +261,7 @@ public class MirrorService : BackgroundService
             ? JsonStore.Deserialize<List<JobRecord>>(File.ReadAllText(JobsFile(agentDir))) ?? new()
             : new();
 
-    private async Task SyncAsync(MirrorSource s, CancellationToken ct)
+    internal async Task SyncAsync(MirrorSource s, CancellationToken ct)
     {
         Activity = L.F("Reading the list from {0}…", "Đang đọc danh sách từ {0}…", s.Peer.Name);
         _rt.Notify();
