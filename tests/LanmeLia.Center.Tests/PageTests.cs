@@ -82,17 +82,21 @@ public class PageTests
     {
         using var ctx = Harness.Pages(out var rt);
         var (a, _) = Harness.Agent(rt, ConnectionMode.AgentCallsCenter);
-        a.History.Add(new JobRecord { JobId = 2, Kind = BackupKind.Full, Ok = true, Time = DateTime.Now, Bytes = 10 });
+        a.History.Add(new JobRecord { JobId = 1, Kind = BackupKind.Full, Ok = true, Time = DateTime.Now.AddDays(-2), Bytes = 8, RawBytes = 800 });
+        a.History.Add(new JobRecord { JobId = 2, Kind = BackupKind.Full, Ok = true, Time = DateTime.Now, Bytes = 10, RawBytes = 1000 });
         rt.SaveAgent(a);
         var page = ctx.Render<AgentDetail>(p => p.Add(x => x.Id, a.Id));
+        // Two fulls in 30 days draw the size line.
+        Assert.Contains("Line chart of database size from 2 full backups", page.Markup);
+        Assert.NotNull(page.Find("figure.chart polyline"));
         var t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Re-prepare")).Click());
         var r = await Harness.Confirm(ctx);
         Assert.Equal("Cannot re-prepare", r.Title);
         ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
 
         // Fetching back needs an off-site copy.
-        a.History[0].StoredPath = null;
-        a.History[0].OffsiteAt = DateTime.Now;
+        a.History[1].StoredPath = null;
+        a.History[1].OffsiteAt = DateTime.Now;
         rt.SaveAgent(a);
         Assert.Equal((false, "This backup has no off-site copy"), await ctx.Services.GetRequiredService<OffsiteService>().FetchAsync(a.Id, 3));
         await page.InvokeAsync(() => page.FindAll("button[role=tab]").First(b => b.TextContent.Contains("History")).Click());

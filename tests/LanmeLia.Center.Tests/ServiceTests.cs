@@ -43,6 +43,39 @@ public class CommandLineTests
     }
 }
 
+public class MaintenanceTests
+{
+    [Fact]
+    public void Retention_keeps_the_newest_full_and_verification_restores_only_databases_backed_up()
+    {
+        Harness.NewData();
+        var rt = new CenterRuntime();
+        rt.Config.KeepFullDays = 7;
+        rt.Config.KeepIncDays = 3;
+        rt.Config.Verify = new VerifyConfig { Enabled = true, At = "00:00" };
+        var restore = new RestoreService(rt, new Safeguards(rt));
+        var maint = new MaintenanceService(rt, restore, new LicenseService(rt), new Safeguards(rt));
+        var (a, _) = Harness.Agent(rt, ConnectionMode.AgentCallsCenter);
+        JobRecord Job(int id, BackupKind kind, int daysOld)
+        {
+            var path = Path.Combine(rt.AgentDir(a.Id), $"job{id}.sbe");
+            File.WriteAllText(path, "x");
+            return new JobRecord { JobId = id, Kind = kind, Ok = true, Time = DateTime.Now.AddDays(-daysOld), StoredPath = path };
+        }
+        a.History = [Job(1, BackupKind.Full, 10), Job(2, BackupKind.Incremental, 9), Job(3, BackupKind.Full, 8), Job(4, BackupKind.Incremental, 1)];
+        a.Prep("").ThroughJobId = 4;
+        rt.SaveAgent(a);
+
+        maint.Retention();
+        Assert.Equal([3, 4], a.History.Where(h => h.StoredPath != null).Select(h => h.JobId));
+        Assert.False(File.Exists(Path.Combine(rt.AgentDir(a.Id), "job1.sbe")));
+
+        // "crm" is skipped in the plan: only "shop" gets its daily verification restore.
+        maint.ScheduleVerification();
+        Assert.Equal(1, restore.Queued);
+    }
+}
+
 /// <summary>moto_server (S3), started once on a free loopback port with the flask_cors stand-in
 /// from stubs/ on PYTHONPATH; the code never makes buckets, so this makes one plain, one locked.</summary>
 public sealed class Moto : IAsyncLifetime

@@ -57,7 +57,7 @@ public class MaintenanceService : BackgroundService
         }
     }
 
-    private void Retention()
+    internal void Retention()
     {
         foreach (var a in _rt.Agents)
         {
@@ -126,7 +126,7 @@ public class MaintenanceService : BackgroundService
         }
     }
 
-    private void ScheduleVerification()
+    internal void ScheduleVerification()
     {
         var v = _rt.Config.Verify;
         if (!v.Enabled) return;
