@@ -93,6 +93,7 @@ static class Harness
     {
         var ui = ctx.Services.GetRequiredService<UiFeedback>();
         for (int i = 0; i < 100 && ui.Dialog is null; i++) await Task.Delay(50);
+        if (ui.Dialog is null) throw new InvalidOperationException("the page opened no dialog");
         if (ui.Current == UiFeedback.Phase.Confirm) await ui.ConfirmAsync();
         for (int i = 0; i < 100 && ui.Outcome is null; i++) await Task.Delay(50);
         return ui.Outcome!;

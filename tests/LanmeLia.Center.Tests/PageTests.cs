@@ -131,6 +131,14 @@ public class PageTests
         var t = page.InvokeAsync(() => page.Find("button[aria-label='Run Documents now']").Click());
         Assert.True((await Harness.Confirm(ctx)).Ok);
         Assert.Contains(FileCommands.Run("set1"), rt.GetAgent(a.Id)!.PendingCommands);
+        ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
+
+        // A cleanup preview goes out as a prune command signed with the Center's key.
+        await page.InvokeAsync(() => page.Find("button[aria-label='Clean up Documents']").Click());
+        await page.InvokeAsync(() => page.FindAll("input[type=checkbox]").First().Change(true));
+        t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Dry run")).Click());
+        Assert.True((await Harness.Confirm(ctx)).Ok);
+        Assert.Contains(rt.GetAgent(a.Id)!.PendingCommands, c => c.StartsWith("files-prune:"));
     }
 
     [Fact]
@@ -187,10 +195,14 @@ public class PageTests
         using var ctx = Harness.Pages(out var rt);
         var page = ctx.Render<Settings>();
         page.Find("#nm").Change("renamed-center");
+        // Shorter retention lowers protection: it waits out the delay instead.
+        page.Find("#kf").Change("2");
         var t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Save")).Click());
         var r = await Harness.Confirm(ctx);
         Assert.True(r.Ok, r.Detail);
         Assert.Equal("renamed-center", JsonStore.Load<CenterConfig>(CenterRuntime.ConfigPath).Name);
+        Assert.Equal(7, rt.Config.KeepFullDays);
+        Assert.Contains(rt.Config.Protect.Pending, c => c.Kind == "keep-full" && c.Value == "2");
 
         await page.InvokeAsync(() => page.Find("#lp").Change(Harness.FreePort().ToString()));
         t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Test connection")).Click());
