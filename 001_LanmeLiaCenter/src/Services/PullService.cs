@@ -100,7 +100,7 @@ public class PullService : BackgroundService
             }
             catch (Exception e)
             {
-                a.PendingCommands.InsertRange(0, cmds.Where(c => !a.PendingCommands.Contains(c)));
+                a.PendingCommands.InsertRange(0, cmds.Where(c => !a.PendingCommands.Contains(c)).ToList());
                 a.LastLinkError = e is OperationCanceledException ? L.T("cancelled", "đã huỷ") : e.Message;
                 _rt.SaveAgent(a);
                 throw;
