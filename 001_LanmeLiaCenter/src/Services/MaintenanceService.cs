@@ -57,7 +57,7 @@ public class MaintenanceService : BackgroundService
         }
     }
 
-    private void Retention()
+    internal void Retention()
     {
         foreach (var a in _rt.Agents)
         {
@@ -113,8 +113,8 @@ public class MaintenanceService : BackgroundService
             // An Agent never seen is measured from its pairing time.
             DateTime last = a.LastSeen ?? a.PairedAt;
             if ((DateTime.Now - last).TotalMinutes < _rt.Config.LateAlertMinutes) continue;
-            // Only while LateAlertSentAt is null, which this code never clears, so one silence
-            // raises one alert instead of one each minute.
+            // Only while LateAlertSentAt is null; IngestService clears it when the Agent is heard
+            // from again, so one silence raises one alert instead of one each minute.
             if (a.LateAlertSentAt == null)
             {
                 // Saved before sending, so a failing alert is not resent every minute.
@@ -126,7 +126,7 @@ public class MaintenanceService : BackgroundService
         }
     }
 
-    private void ScheduleVerification()
+    internal void ScheduleVerification()
     {
         var v = _rt.Config.Verify;
         if (!v.Enabled) return;
@@ -138,8 +138,8 @@ public class MaintenanceService : BackgroundService
         _lastVerifyDay = DateTime.Today;
         foreach (var a in _rt.Agents)
         {
-            // File-mode entries and any database named mysql, in any case, are skipped.
-            foreach (var sel in a.Plan.Scope.Where(s => s.Mode != DbMode.File && !s.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase)))
+            // Skipped databases and any database named mysql, in any case, are skipped.
+            foreach (var sel in a.Plan.Scope.Where(s => s.Mode != DbMode.Skip && !s.Name.Equals("mysql", StringComparison.OrdinalIgnoreCase)))
             {
                 int? through = a.PrepOrNull(BackupChains.Of(sel))?.ThroughJobId;
                 if (through is not { } jobId) continue;
