@@ -64,6 +64,31 @@ public class OffsiteTests
     }
 
     [Fact]
+    public async Task Protection_page_holds_turning_the_copy_off_until_cancelled_and_shows_an_altered_audit_trail()
+    {
+        using var ctx = Harness.Pages(out var rt);
+        var a = await World.BackupsAsync(rt);
+        a.RiskLevels["shop"] = 3;
+        rt.SaveAgent(a);
+        rt.Config.Offsite = await World.S3Async();   // not in Vietnam
+        rt.Config.Offsite.Enabled = true;
+        var page = ctx.Render<Protection>();
+        Assert.Contains("level 3 or higher is being copied to a store outside Vietnam", page.Markup);
+
+        page.FindAll("button").First(b => b.TextContent.Contains("Turn off")).Click();
+        Assert.Equal("Will turn off in 72 hours", (await Harness.Confirm(ctx)).Title);
+        Assert.True(rt.Config.Offsite.Enabled);
+        page.WaitForAssertion(() => Assert.Contains("Turn the off-site immutable copy off", page.Markup));
+        page.FindAll("button").First(b => b.TextContent.Contains("Cancel this change")).Click();
+        Assert.Empty(rt.Config.Protect.Pending);
+        Assert.Contains("unaltered", page.Markup);
+
+        var log = DataPaths.File("audit.jsonl");
+        File.WriteAllText(log, File.ReadAllText(log).Replace("change-requested", "change-cancelled"));
+        Assert.Contains("ALTERED", ctx.Render<Protection>().Markup);
+    }
+
+    [Fact]
     public async Task Copy_pass_writes_locked_parts_a_signed_index_and_the_agent_snapshot()
     {
         var (rt, off) = Center();
@@ -134,18 +159,23 @@ public class OffsiteTests
     }
 
     [Fact]
-    public async Task Fetch_back_one_backup_then_the_latest_chain_from_S3()
+    public async Task Agent_history_fetches_back_one_backup_then_the_latest_chain_from_S3()
     {
-        var (rt, off) = Center();
+        using var ctx = Harness.Pages(out var rt);
+        var off = ctx.Services.GetRequiredService<OffsiteService>();
         var a = await World.BackupsAsync(rt);
         await OnAsync(off, rt, await World.S3Async());
         await World.Step(off, "RunOnceAsync", Ct);
         var paths = a.History.Select(h => h.StoredPath!).ToList();
         paths.ForEach(File.Delete);
 
-        Assert.Equal((true, "OK"), await off.FetchAsync(a.Id, 2));
+        var page = ctx.Render<AgentDetail>(p => p.Add(x => x.Id, a.Id));
+        page.FindAll("button[role=tab]").First(b => b.TextContent.Contains("History")).Click();
+        page.FindAll("button").First(b => b.TextContent == "Fetch back").Click();   // the newest row: #2
+        Assert.Equal("Backup #2 is back on the Center", (await Harness.Confirm(ctx)).Title);
         Assert.Equal(a.History[1].Sha256, await Util.Sha256FileAsync(paths[1]));
-        Assert.Equal((1, ""), await off.FetchLatestAsync(a.Id));
+        page.FindAll("button").First(b => b.TextContent.Contains("Fetch the latest backups")).Click();
+        Assert.Equal("1 backup(s) fetched", (await Harness.Confirm(ctx)).Title);
         Assert.Equal(a.History[0].Sha256, await Util.Sha256FileAsync(paths[0]));
         Assert.Contains("fetched back", a.History[0].Message);
     }
