@@ -19,27 +19,43 @@ public class MirrorTests
 {
     private static readonly CancellationToken Ct = CancellationToken.None;
 
-    private sealed record Pair(CenterApp Main, AgentRecord Agent, Standby Sb, IServiceProvider Sp, dynamic Mirror, dynamic Source) : IDisposable
+    private sealed record Pair(CenterApp Main, BunitContext Ctx, IRenderedComponent<Protection> Page, AgentRecord Agent,
+        Standby Sb, dynamic Mirror, dynamic Source) : IDisposable
     {
-        public void Dispose() => Main.Dispose();
+        public void Dispose() { Ctx.Dispose(); Main.Dispose(); }
+
+        /// <summary>"Codes match" on the main Center's Protection page.</summary>
+        public void Confirm()
+        {
+            Page.WaitForAssertion(() => Assert.Contains("Codes match", Page.Markup));
+            Page.FindAll("button").First(b => b.TextContent == "Codes match").Click();
+        }
     }
 
-    /// <summary>Main makes a code, the standby pairs with it; the main then sees the same confirm code.</summary>
+    /// <summary>The main Center's Protection page makes a code and the standby pairs with it; the
+    /// main then holds the standby, unconfirmed, with the same confirm code.</summary>
     private static async Task<Pair> PairAsync()
     {
         var main = new CenterApp(c => c.Name = "main-center");
         var agent = await World.BackupsAsync(main.Get<CenterRuntime>());
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        foreach (var t in new[] { typeof(CenterRuntime), typeof(LicenseService), typeof(Safeguards), typeof(OffsiteService), typeof(MirrorService) })
+            ctx.Services.AddSingleton(t, main.Services.GetRequiredService(t));
+        ctx.Services.AddSingleton<UiFeedback>();
+        var page = ctx.Render<Protection>();
+        page.FindAll("button").First(b => b.TextContent.Contains("Create a pairing code")).Click();
+        var code = page.Find(".big-code").TextContent;
+
         var sb = new Standby();
         var sp = sb.Start();
         var mirror = sb.Get(sp, "MirrorService");
         Assert.True(sb.Get(sp, "LicenseService").Expired);
-
-        var code = main.Get<MirrorService>().NewCode();
         var r = await mirror.PairWithCenterAsync(main.Api, code, 30, Ct);
         Assert.True(r.Item1, (string)r.Item2);
         var peer = main.Get<CenterRuntime>().Config.MirrorPeers.Single();
         Assert.Equal(((string)r.Item2, false), (peer.ConfirmCode, peer.Confirmed));
-        return new Pair(main, agent, sb, sp, mirror, sb.Get(sp, "CenterRuntime").Config.MirrorSources[0]);
+        return new Pair(main, ctx, page, agent, sb, mirror, sb.Get(sp, "CenterRuntime").Config.MirrorSources[0]);
     }
 
     /// <summary>GET /recovery-kit/{ticket} as the Center maps it, arriving on the given local port.</summary>
@@ -66,7 +82,8 @@ public class MirrorTests
         var early = await Assert.ThrowsAnyAsync<Exception>(() => World.Step(p.Mirror, "SyncAsync", p.Source, Ct));
         Assert.StartsWith("401", early.Message);
 
-        p.Main.Get<MirrorService>().Confirm(main.Config.MirrorPeers[0].Peer.NodeId);
+        p.Confirm();
+        Assert.True(main.Config.MirrorPeers[0].Confirmed);
         // A file changed on the main Center after it was received is not taken.
         var inc = p.Agent.History[1].StoredPath!;
         var bytes = File.ReadAllBytes(inc);
@@ -90,17 +107,12 @@ public class MirrorTests
     {
         using var p = await PairAsync();
         var main = p.Main.Get<CenterRuntime>();
-        p.Main.Get<MirrorService>().Confirm(main.Config.MirrorPeers[0].Peer.NodeId);
+        p.Confirm();
         await World.Step(p.Mirror, "SyncAsync", p.Source, Ct);
         Assert.StartsWith("Import the main Center's recovery kit", (string)p.Mirror.TakeOver(p.Source).Item3);
 
         // The kit, made on the main Center's Protection page and downloaded once from its UI port.
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        foreach (var t in new[] { typeof(CenterRuntime), typeof(LicenseService), typeof(Safeguards), typeof(OffsiteService), typeof(MirrorService) })
-            ctx.Services.AddSingleton(t, p.Main.Services.GetRequiredService(t));
-        ctx.Services.AddSingleton<UiFeedback>();
-        var page = ctx.Render<Protection>();
+        var page = p.Page;
         page.Find("#k1").Change("kit-password-1");
         page.Find("#k2").Change("kit-password-1");
         page.FindAll("button").First(b => b.TextContent.Contains("Create the recovery kit")).Click();
