@@ -25,10 +25,10 @@ public class MirrorTests
         public void Dispose() { Ctx.Dispose(); Main.Dispose(); }
 
         /// <summary>"Codes match" on the main Center's Protection page.</summary>
-        public void Confirm()
+        public async Task ConfirmAsync()
         {
             Page.WaitForAssertion(() => Assert.Contains("Codes match", Page.Markup));
-            Page.FindAll("button").First(b => b.TextContent == "Codes match").Click();
+            await Page.InvokeAsync(() => Page.FindAll("button").First(b => b.TextContent == "Codes match").Click());
         }
     }
 
@@ -44,7 +44,7 @@ public class MirrorTests
             ctx.Services.AddSingleton(t, main.Services.GetRequiredService(t));
         ctx.Services.AddSingleton<UiFeedback>();
         var page = ctx.Render<Protection>();
-        page.FindAll("button").First(b => b.TextContent.Contains("Create a pairing code")).Click();
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Create a pairing code")).Click());
         var code = page.Find(".big-code").TextContent;
 
         var sb = new Standby();
@@ -82,7 +82,7 @@ public class MirrorTests
         var early = await Assert.ThrowsAnyAsync<Exception>(() => World.Step(p.Mirror, "SyncAsync", p.Source, Ct));
         Assert.StartsWith("401", early.Message);
 
-        p.Confirm();
+        await p.ConfirmAsync();
         Assert.True(main.Config.MirrorPeers[0].Confirmed);
         // A file changed on the main Center after it was received is not taken.
         var inc = p.Agent.History[1].StoredPath!;
@@ -107,22 +107,22 @@ public class MirrorTests
     {
         using var p = await PairAsync();
         var main = p.Main.Get<CenterRuntime>();
-        p.Confirm();
+        await p.ConfirmAsync();
         await World.Step(p.Mirror, "SyncAsync", p.Source, Ct);
         Assert.StartsWith("Import the main Center's recovery kit", (string)p.Mirror.TakeOver(p.Source).Item3);
 
         // The kit, made on the main Center's Protection page and downloaded once from its UI port.
         var page = p.Page;
-        page.Find("#k1").Change("kit-password-1");
-        page.Find("#k2").Change("kit-password-1");
-        page.FindAll("button").First(b => b.TextContent.Contains("Create the recovery kit")).Click();
+        await page.InvokeAsync(() => page.Find("#k1").Change("kit-password-1"));
+        await page.InvokeAsync(() => page.Find("#k2").Change("kit-password-1"));
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Create the recovery kit")).Click());
         var ticket = page.Find("a[download]").GetAttribute("href")!.Split('/')[^1];
         // The route sits behind the sign-in and the licence lock; the test calls the route itself.
         Assert.Equal((404, ""), await KitAsync(p.Main, p.Main.AgentPort, ticket));
         var (status, kit) = await KitAsync(p.Main, p.Main.UiPort, ticket);
         Assert.Equal(200, status);
         Assert.Equal((404, ""), await KitAsync(p.Main, p.Main.UiPort, ticket));   // once only
-        page.Find("a[download]").Click();
+        await page.InvokeAsync(() => page.Find("a[download]").Click());
         Assert.NotNull(main.Config.Protect.KitExportedAt);
 
         // On the standby: --import-kit, then the service starts again as the main Center.

@@ -43,17 +43,17 @@ public class OffsiteTests
         var plain = await World.S3Async(locked: false);
         var locked = await World.S3Async();
         var page = ctx.Render<Protection>();
-        page.Find("#oe").Change(plain.Endpoint);
-        page.Find("#ob").Change(plain.Bucket);
-        page.Find("#oa").Change("test-key");
-        page.Find("#os").Change("test-secret");
-        page.FindAll("button").First(b => b.TextContent.Contains("Test the store")).Click();
+        await page.InvokeAsync(() => page.Find("#oe").Change(plain.Endpoint));
+        await page.InvokeAsync(() => page.Find("#ob").Change(plain.Bucket));
+        await page.InvokeAsync(() => page.Find("#oa").Change("test-key"));
+        await page.InvokeAsync(() => page.Find("#os").Change("test-secret"));
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Test the store")).Click());
         var tested = await Harness.Confirm(ctx);
         Assert.Equal("Connected, but not locked", tested.Title);
         Assert.False(rt.Config.Offsite.Enabled);
 
-        page.Find("#ob").Change(locked.Bucket);
-        page.FindAll("button").First(b => b.TextContent.Contains("Turn on")).Click();
+        await page.InvokeAsync(() => page.Find("#ob").Change(locked.Bucket));
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Turn on")).Click());
         var saved = await Harness.Confirm(ctx);
         Assert.True(saved.Ok, saved.Detail);
         var o = rt.Config.Offsite;
@@ -75,11 +75,11 @@ public class OffsiteTests
         var page = ctx.Render<Protection>();
         Assert.Contains("level 3 or higher is being copied to a store outside Vietnam", page.Markup);
 
-        page.FindAll("button").First(b => b.TextContent.Contains("Turn off")).Click();
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Turn off")).Click());
         Assert.Equal("Will turn off in 72 hours", (await Harness.Confirm(ctx)).Title);
         Assert.True(rt.Config.Offsite.Enabled);
         page.WaitForAssertion(() => Assert.Contains("Turn the off-site immutable copy off", page.Markup));
-        page.FindAll("button").First(b => b.TextContent.Contains("Cancel this change")).Click();
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Cancel this change")).Click());
         Assert.Empty(rt.Config.Protect.Pending);
         Assert.Contains("unaltered", page.Markup);
 
@@ -170,11 +170,11 @@ public class OffsiteTests
         paths.ForEach(File.Delete);
 
         var page = ctx.Render<AgentDetail>(p => p.Add(x => x.Id, a.Id));
-        page.FindAll("button[role=tab]").First(b => b.TextContent.Contains("History")).Click();
-        page.FindAll("button").First(b => b.TextContent == "Fetch back").Click();   // the newest row: #2
+        await page.InvokeAsync(() => page.FindAll("button[role=tab]").First(b => b.TextContent.Contains("History")).Click());
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent == "Fetch back").Click());   // the newest row: #2
         Assert.Equal("Backup #2 is back on the Center", (await Harness.Confirm(ctx)).Title);
         Assert.Equal(a.History[1].Sha256, await Util.Sha256FileAsync(paths[1]));
-        page.FindAll("button").First(b => b.TextContent.Contains("Fetch the latest backups")).Click();
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Fetch the latest backups")).Click());
         Assert.Equal("1 backup(s) fetched", (await Harness.Confirm(ctx)).Title);
         Assert.Equal(a.History[0].Sha256, await Util.Sha256FileAsync(paths[0]));
         Assert.Contains("fetched back", a.History[0].Message);
