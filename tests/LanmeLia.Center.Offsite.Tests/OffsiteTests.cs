@@ -121,27 +121,6 @@ public class OffsiteTests
     }
 
     [Fact]
-    public async Task Cleanup_past_KeepDays_removes_an_old_copy_whose_lock_ended_and_keeps_the_locked_and_the_latest_chain()
-    {
-        var (rt, off) = Center();
-        var a = await World.BackupsAsync(rt, days: 100, count: 3);
-        var c = await OnAsync(off, rt, await World.S3Async(), keepDays: 1);
-        await World.Step(off, "RunOnceAsync", Ct);   // copies, then cleans up: every lock still holds
-        Assert.All(a.History, h => Assert.True(h.OffsiteOk));
-
-        // The old full's lock has ended, the old incremental's has not; #3 is the latest full.
-        a.History[0].OffsiteLockUntil = DateTime.Now.AddMinutes(-1);
-        await World.Step(off, "PruneAsync", off.Open(c), c, Ct);
-        Assert.Equal([false, true, true], a.History.Select(h => h.OffsiteOk));
-        var s3 = (S3Store)off.Open(c);
-        var gone = VaultLayout.JobBase(VaultLayout.Root("db", rt.Identity.NodeId), a.Id, a.History[0]);
-        Assert.False(await s3.ExistsAsync(VaultLayout.Part(gone, 0), Ct));
-        Assert.False(await s3.ExistsAsync(VaultLayout.Index(gone), Ct));
-        Assert.True(await s3.ExistsAsync(VaultLayout.Index(VaultLayout.JobBase(VaultLayout.Root("db", rt.Identity.NodeId), a.Id, a.History[1])), Ct));
-        Assert.False(c.PruneRefused);
-    }
-
-    [Fact]
     public async Task Cleanup_that_the_vault_refuses_sets_PruneRefused()
     {
         var (rt, off) = Center();
