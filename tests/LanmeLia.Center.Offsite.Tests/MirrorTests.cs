@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
 using Bunit;
 using LanmeLia.Center.Components.Pages;
 using LanmeLia.Center.Components.Ui;
@@ -8,6 +6,8 @@ using LanmeLia.Center.Tests;
 using LanmeLia.Core.Models;
 using LanmeLia.Core.Security;
 using LanmeLia.Core.Services;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace LanmeLia.Center.Offsite.Tests;
