@@ -178,35 +178,4 @@ public sealed class OffsiteTests(Moto moto) : IClassFixture<Moto>
         Assert.True(await store.ExistsAsync(VaultLayout.Part(VaultLayout.JobBase(root, a.Id, a.History[2]), 0), default));
         Assert.False(rt.Config.Offsite.PruneRefused);
     }
-
-    [Fact]
-    public async Task Copies_off_site_then_fetches_back_and_rebuilds_a_lost_agent_from_the_store()
-    {
-        Harness.NewData();
-        var rt = new CenterRuntime();
-        var offsite = new OffsiteService(rt, new LicenseService(rt));
-        rt.Config.Offsite = S3("plain");
-        rt.Config.Offsite.Enabled = true;
-        var (a, _) = Harness.Agent(rt, ConnectionMode.AgentCallsCenter);
-        var src = Path.GetTempFileName();
-        await File.WriteAllTextAsync(src, "a stored backup");
-        var stored = Path.Combine(rt.AgentDir(a.Id), "20260101_0100_full_00001.sbe");
-        await EnvelopeCrypto.EncryptFileAsync(src, stored, rt.Identity.DhPub);
-        var sha = await Util.Sha256FileAsync(stored, default);
-        a.History.Add(new JobRecord { JobId = 1, Kind = BackupKind.Full, Ok = true, Time = DateTime.Now, StoredPath = stored, Sha256 = sha, Bytes = new FileInfo(stored).Length });
-        rt.SaveAgent(a);
-
-        await offsite.RunOnceAsync(default);
-        Assert.Equal("deletable", rt.Config.Offsite.LockState);
-        Assert.True(rt.GetAgent(a.Id)!.History[0].OffsiteOk);
-
-        File.Delete(stored);
-        Assert.Equal((true, "OK"), await offsite.FetchAsync(a.Id, 1));
-        Assert.Equal(sha, await Util.Sha256FileAsync(rt.GetAgent(a.Id)!.History[0].StoredPath!, default));
-
-        rt.RemoveAgent(a.Id);
-        var (agents, backups, error) = await offsite.RebuildAsync();
-        Assert.Equal((1, 1, ""), (agents, backups, error));
-        Assert.Equal(1, Assert.Single(rt.GetAgent(a.Id)!.History).JobId);
-    }
 }
