@@ -104,7 +104,7 @@ public sealed class Pair : IDisposable
         Agent.Dispose();
         Center.Dispose();
         Db.Dispose();
-        try { Directory.Delete(Data, true); } catch { }
+        if (Environment.GetEnvironmentVariable("E2E_KEEP") == null) try { Directory.Delete(Data, true); } catch { }
     }
 }
 

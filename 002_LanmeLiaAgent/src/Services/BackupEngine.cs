@@ -186,7 +186,9 @@ public class BackupEngine
             if (!res!.CompletedOk)
                 throw new Exception(L.F("mariabackup exited with code {0}: {1}", "mariabackup thoát mã {0}: {1}", res.ExitCode, res.LastLine));
 
-            var toLsn = BackupTool.ReadCheckpoint(targetDir, "to_lsn");
+            // last_lsn is where the copied redo log ends, so it moves with every write. to_lsn is
+            // only InnoDB's checkpoint, which can stay put for a long time after a write.
+            var toLsn = BackupTool.ReadCheckpoint(targetDir, "last_lsn");
             // Nothing changed since the last backup. LastDir, LastJobId and the spool stay as they
             // were, so the next Inc still builds on the previous backup.
             if (kind == BackupKind.Incremental && cfg.SkipIfUnchanged && toLsn is not null && toLsn == st.LastToLsn)
