@@ -47,7 +47,7 @@ public class EndToEndTests
         pairing.Confirm(a.Id);
         agentPairing.Confirm();
 
-        await Journey(s, a, async job =>
+        await Journey(s, a, verification: false, async job =>
         {
             // The Agent's push is refused with 402 while the licence is refused.
             await Pair.Until(() => s.Art.LinkError.Contains("expired"), 30, () => "no 402: " + s.Art.LinkError);
@@ -96,7 +96,7 @@ public class EndToEndTests
         pairing.Confirm(a.Id);
         s.Agent.Get<AgentPairing>().Confirm();
 
-        await Journey(s, a, async job =>
+        await Journey(s, a, verification: true, async job =>
         {
             await pull.SyncNowAsync(a.Id);
             Assert.Contains(a.Status.Spool, i => i.JobId == job);
@@ -107,8 +107,9 @@ public class EndToEndTests
     }
 
     /// <summary>From confirmed pairing to a restored database: the Center's plan, "Run now" full
-    /// and incremental, each handed to <paramref name="deliver"/>, prepare and restore.</summary>
-    static async Task Journey(Pair s, AgentRecord a, Func<int, Task> deliver)
+    /// and incremental, each handed to <paramref name="deliver"/>, prepare, and a restore as the
+    /// Restore page asks for it or as the daily verification does.</summary>
+    static async Task Journey(Pair s, AgentRecord a, bool verification, Func<int, Task> deliver)
     {
         var pull = s.Center.Get<PullService>();
         async Task Sync() => await pull.SyncNowAsync(a.Id);   // mode 1: returns, the heartbeat carries it
@@ -131,13 +132,14 @@ public class EndToEndTests
 
         await Pair.Until(() => a.PrepOrNull("") is { ThroughJobId: var t, Status: "OK" } && t == inc, 120, () => "not prepared: " + a.PrepOrNull("")?.Status);
 
-        // The Restore page's request: the incremental's point in time into a new database.
-        s.Center.Get<RestoreService>().Enqueue(new RestoreRequest { AgentId = a.Id, JobId = inc, Database = "shop", TargetName = "shop_back" });
+        // The incremental's point in time into a new database.
+        var target = verification ? $"shop_{DateTime.Today:yyyyMMdd}" : "shop_back";
+        s.Center.Get<RestoreService>().Enqueue(new RestoreRequest { AgentId = a.Id, JobId = inc, Database = "shop", TargetName = target, Verification = verification });
         await Pair.Until(() => a.RestoreHistory.Count > 0, 120, () => "no restore");
         Assert.True(a.RestoreHistory[0].Ok, a.RestoreHistory[0].Message);
-        Assert.Equal(s.Tables("shop"), s.Tables("shop_back"));
-        Assert.Equal(5, s.Count("shop_back", "orders"));
-        Assert.Equal(3, s.Count("shop_back", "notes"));
+        Assert.Equal(s.Tables("shop"), s.Tables(target));
+        Assert.Equal(5, s.Count(target, "orders"));
+        Assert.Equal(3, s.Count(target, "notes"));
     }
 
     /// <summary>AgentDetail's "Run now": the command is queued, delivered, run by the scheduler,
