@@ -100,6 +100,9 @@ public class EndToEndTests
         {
             await pull.SyncNowAsync(a.Id);
             Assert.Contains(a.Status.Spool, i => i.JobId == job);
+            // An earlier pass was cut off after the first KiB; the next one resumes from there.
+            var ingest = s.Center.Get<IngestService>();
+            await File.WriteAllBytesAsync(ingest.PartPath(a, job), (await File.ReadAllBytesAsync(s.Art.Spool.DataPath(job)))[..1024]);
             // The loop pulls nothing while the licence is refused; past that check, one pass.
             await pull.PullSpoolAsync(a, default);
             Assert.Empty(s.Art.Spool.List());   // the ack dropped the Agent's copy
