@@ -11,7 +11,8 @@ namespace LanmeLia.EndToEnd.Tests;
 /// <summary>
 /// A backup travels from the Agent to the Center and is restored there, once per connection mode:
 /// pairing, confirmation on both sides, plan and "Run now" commands, a full and an incremental
-/// made by the Agent's scheduler, the transfer, prepare, and a restore into a new database whose
+/// made by the Agent's scheduler, the transfer, prepare (by PrepareService in mode 2, by the
+/// restore itself from the chain in mode 1), and a restore into a new database whose
 /// tables and rows match the source. The licence stays refused throughout: pairing, upload and
 /// pulling are refused by it, and the test takes each of those up after the refusal.
 /// </summary>
@@ -27,7 +28,7 @@ public class EndToEndTests
     [Fact]
     public async Task Mode1_AgentPairsPushesAndTheCenterRestores()
     {
-        using var s = new Pair(inbound: false);
+        using var s = new Pair(inbound: false, autoPrepare: false);
         var pairing = s.Center.Get<CenterPairing>();
         var code = s.Crt.NewPairCode();   // Add Agent → Create pairing code
         var agentPairing = s.Agent.Get<AgentPairing>();
@@ -74,7 +75,7 @@ public class EndToEndTests
     [Fact]
     public async Task Mode2_CenterPairsPullsAndRestores()
     {
-        using var s = new Pair(inbound: true);
+        using var s = new Pair(inbound: true, autoPrepare: true);
         var pairing = s.Center.Get<CenterPairing>();
         var pull = s.Center.Get<PullService>();
         var code = s.Art.NewPairCode();   // Pair page → Create code, inbound on
@@ -133,7 +134,8 @@ public class EndToEndTests
         int inc = await RunNow(s, a, "inc", BackupKind.Incremental, deliver);
         Assert.Equal(full, a.History.Single(h => h.JobId == inc).BaseJobId);
 
-        await Pair.Until(() => a.PrepOrNull("") is { ThroughJobId: var t, Status: "OK" } && t == inc, 120, () => "not prepared: " + a.PrepOrNull("")?.Status);
+        if (s.Crt.Config.AutoPrepare)
+            await Pair.Until(() => a.PrepOrNull("") is { ThroughJobId: var t, Status: "OK" } && t == inc, 120, () => "not prepared: " + a.PrepOrNull("")?.Status);
 
         // The incremental's point in time into a new database.
         var target = verification ? $"shop_{DateTime.Today:yyyyMMdd}" : "shop_back";

@@ -39,7 +39,10 @@ public sealed class Pair : IDisposable
     public CenterRuntime Crt => Center.Get<CenterRuntime>();
     public AgentRuntime Art => Agent.Get<AgentRuntime>();
 
-    public Pair(bool inbound)
+    /// <param name="inbound">The Agent's inbound port is on (mode 2).</param>
+    /// <param name="autoPrepare">The Center prepares each backup as it arrives; otherwise a restore
+    /// builds its point from the chain itself.</param>
+    public Pair(bool inbound, bool autoPrepare)
     {
         Environment.SetEnvironmentVariable("LANMELIA_DATA", Data);
         // Nothing answers there, so the licence stays refused.
@@ -53,7 +56,7 @@ public sealed class Pair : IDisposable
         int ui = AgentHost.FreePort();
         JsonStore.Save(Path.Combine(center, "center.config.json"), new CenterConfig
         {
-            UiPort = ui, AgentPort = ApiPort, Name = "e2e-center", PublicAddress = "127.0.0.1",
+            UiPort = ui, AgentPort = ApiPort, Name = "e2e-center", PublicAddress = "127.0.0.1", AutoPrepare = autoPrepare,
             LocalDb = new LocalDbConfig { Port = Db.Port, User = MariaDbServer.User, PasswordProtected = pw },
         });
         Center = new App<CenterRuntime>(16 << 20, ui, ApiPort);
