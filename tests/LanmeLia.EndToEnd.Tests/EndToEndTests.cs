@@ -1,4 +1,7 @@
 using System.Reflection;
+using LanmeLia.Agent.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using LanmeLia.Center.Services;
 using LanmeLia.Core.Models;
 using LanmeLia.Core.Security;
@@ -18,8 +21,6 @@ namespace LanmeLia.EndToEnd.Tests;
 /// </summary>
 public class EndToEndTests
 {
-    static EndToEndTests() => LanmeLia.Agent.Services.CenterLinkService.Interval = TimeSpan.FromSeconds(1);
-
     /// <summary>What PairingService does with a pairing once its checks have passed.</summary>
     static AgentRecord NewRecord(CenterPairing p, PeerInfo peer, ConnectionMode mode, string? url, string code)
         => (AgentRecord)typeof(CenterPairing).GetMethod("NewRecord", BindingFlags.NonPublic | BindingFlags.Instance)!
@@ -48,10 +49,13 @@ public class EndToEndTests
         pairing.Confirm(a.Id);
         agentPairing.Confirm();
 
-        await Journey(s, a, verification: false, async job =>
+        // The Agent checks in once a minute; the test has it check in at once.
+        var link = s.Agent.Services.GetServices<IHostedService>().OfType<CenterLinkService>().Single();
+        await Journey(s, a, verification: false, () => link.RunOnceAsync(default), async job =>
         {
             // The Agent's push is refused with 402 while the licence is refused.
-            await Pair.Until(() => s.Art.LinkError.Contains("expired"), 30, () => "no 402: " + s.Art.LinkError);
+            await link.RunOnceAsync(default);
+            Assert.Contains("expired", s.Art.LinkError);
             var item = s.Art.Spool.List().Single(i => i.JobId == job);
             var bytes = await File.ReadAllBytesAsync(s.Art.Spool.DataPath(job));
             var ingest = s.Center.Get<IngestService>();
@@ -97,7 +101,7 @@ public class EndToEndTests
         pairing.Confirm(a.Id);
         s.Agent.Get<AgentPairing>().Confirm();
 
-        await Journey(s, a, verification: true, async job =>
+        await Journey(s, a, verification: true, () => Task.CompletedTask, async job =>
         {
             await pull.SyncNowAsync(a.Id);
             Assert.Contains(a.Status.Spool, i => i.JobId == job);
@@ -112,26 +116,28 @@ public class EndToEndTests
 
     /// <summary>From confirmed pairing to a restored database: the Center's plan, "Run now" full
     /// and incremental, each handed to <paramref name="deliver"/>, prepare, and a restore as the
-    /// Restore page asks for it or as the daily verification does.</summary>
-    static async Task Journey(Pair s, AgentRecord a, bool verification, Func<int, Task> deliver)
+    /// Restore page asks for it or as the daily verification does. <paramref name="checkIn"/> is
+    /// the Agent's heartbeat in mode 1.</summary>
+    static async Task Journey(Pair s, AgentRecord a, bool verification, Func<Task> checkIn, Func<int, Task> deliver)
     {
         var pull = s.Center.Get<PullService>();
-        async Task Sync() => await pull.SyncNowAsync(a.Id);   // mode 1: returns, the heartbeat carries it
+        // AgentDetail's sync: mode 2 delivers at once, mode 1 returns and the heartbeat carries it.
+        async Task Sync() { await pull.SyncNowAsync(a.Id); await checkIn(); }
 
         // Status and catalog arrive; the operator ticks "shop" and the signed plan goes down.
         await Sync();
-        await Pair.Until(() => a.Plan.Scope.Any(d => d.Name == "shop"), 30, () => "no catalog");
+        await Pair.Until(() => a.Plan.Scope.Any(d => d.Name == "shop"), 30, () => "no catalog", Sync);
         a.Plan.Scope.Single(d => d.Name == "shop").Mode = DbMode.All;
         a.Plan.Schedule.Enabled = false;
         s.Crt.SignPlan(a);
         s.Crt.SaveAgent(a);
         await Sync();
-        await Pair.Until(() => s.Art.CurrentPlan()?.Version == a.Plan.Version, 30, () => "no plan: " + s.Art.PlanProblem());
+        await Pair.Until(() => s.Art.CurrentPlan()?.Version == a.Plan.Version, 30, () => "no plan: " + s.Art.PlanProblem(), Sync);
 
         s.Db.Sql("CREATE TABLE shop.notes (id INT PRIMARY KEY, body TEXT) ENGINE=InnoDB; INSERT INTO shop.orders VALUES (3,'salt'); INSERT INTO shop.notes VALUES (1,'a'),(2,'b');");
-        int full = await RunNow(s, a, "full", BackupKind.Full, deliver);
+        int full = await RunNow(s, a, "full", BackupKind.Full, Sync, deliver);
         s.Db.Sql("INSERT INTO shop.orders VALUES (4,'fish'),(5,'milk'); INSERT INTO shop.notes VALUES (3,'c');");
-        int inc = await RunNow(s, a, "inc", BackupKind.Incremental, deliver);
+        int inc = await RunNow(s, a, "inc", BackupKind.Incremental, Sync, deliver);
         Assert.Equal(full, a.History.Single(h => h.JobId == inc).BaseJobId);
 
         if (s.Crt.Config.AutoPrepare)
@@ -149,11 +155,11 @@ public class EndToEndTests
 
     /// <summary>AgentDetail's "Run now": the command is queued, delivered, run by the scheduler,
     /// and the backup is delivered and recorded on the Center.</summary>
-    static async Task<int> RunNow(Pair s, AgentRecord a, string cmd, BackupKind kind, Func<int, Task> deliver)
+    static async Task<int> RunNow(Pair s, AgentRecord a, string cmd, BackupKind kind, Func<Task> sync, Func<int, Task> deliver)
     {
         a.PendingCommands.Add(cmd);
         s.Crt.SaveAgent(a);
-        await s.Center.Get<PullService>().SyncNowAsync(a.Id);
+        await sync();
         await Pair.Until(() => s.Art.Spool.List().Any(i => i.Kind == kind), 120,
             () => $"no {cmd}: {s.Art.Stage} {string.Join(" ", s.Art.State.Chains.Values.Select(c => c.LastError))}");
         var job = s.Art.Spool.List().Single(i => i.Kind == kind).JobId;

@@ -92,13 +92,15 @@ public sealed class Pair : IDisposable
         return list;
     }
 
-    public static async Task Until(Func<bool> done, int seconds, Func<string> what)
+    /// <summary>Waits for <paramref name="done"/>, taking <paramref name="step"/> between looks.</summary>
+    public static async Task Until(Func<bool> done, int seconds, Func<string> what, Func<Task>? step = null)
     {
         var sw = Stopwatch.StartNew();
         while (!done())
         {
             if (sw.Elapsed.TotalSeconds > seconds) throw new TimeoutException(what());
             await Task.Delay(250);
+            if (step != null) await step();
         }
     }
 
