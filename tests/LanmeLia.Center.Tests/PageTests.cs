@@ -82,17 +82,21 @@ public class PageTests
     {
         using var ctx = Harness.Pages(out var rt);
         var (a, _) = Harness.Agent(rt, ConnectionMode.AgentCallsCenter);
-        a.History.Add(new JobRecord { JobId = 2, Kind = BackupKind.Full, Ok = true, Time = DateTime.Now, Bytes = 10 });
+        a.History.Add(new JobRecord { JobId = 1, Kind = BackupKind.Full, Ok = true, Time = DateTime.Now.AddDays(-2), Bytes = 8, RawBytes = 800 });
+        a.History.Add(new JobRecord { JobId = 2, Kind = BackupKind.Full, Ok = true, Time = DateTime.Now, Bytes = 10, RawBytes = 1000 });
         rt.SaveAgent(a);
         var page = ctx.Render<AgentDetail>(p => p.Add(x => x.Id, a.Id));
+        // Two fulls in 30 days draw the size line.
+        Assert.Contains("Line chart of database size from 2 full backups", page.Markup);
+        Assert.NotNull(page.Find("figure.chart polyline"));
         var t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Re-prepare")).Click());
         var r = await Harness.Confirm(ctx);
         Assert.Equal("Cannot re-prepare", r.Title);
         ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
 
         // Fetching back needs an off-site copy.
-        a.History[0].StoredPath = null;
-        a.History[0].OffsiteAt = DateTime.Now;
+        a.History[1].StoredPath = null;
+        a.History[1].OffsiteAt = DateTime.Now;
         rt.SaveAgent(a);
         Assert.Equal((false, "This backup has no off-site copy"), await ctx.Services.GetRequiredService<OffsiteService>().FetchAsync(a.Id, 3));
         await page.InvokeAsync(() => page.FindAll("button[role=tab]").First(b => b.TextContent.Contains("History")).Click());
@@ -127,6 +131,14 @@ public class PageTests
         var t = page.InvokeAsync(() => page.Find("button[aria-label='Run Documents now']").Click());
         Assert.True((await Harness.Confirm(ctx)).Ok);
         Assert.Contains(FileCommands.Run("set1"), rt.GetAgent(a.Id)!.PendingCommands);
+        ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
+
+        // A cleanup preview goes out as a prune command signed with the Center's key.
+        await page.InvokeAsync(() => page.Find("button[aria-label='Clean up Documents']").Click());
+        await page.InvokeAsync(() => page.FindAll("input[type=checkbox]").First().Change(true));
+        t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Dry run")).Click());
+        Assert.True((await Harness.Confirm(ctx)).Ok);
+        Assert.Contains(rt.GetAgent(a.Id)!.PendingCommands, c => c.StartsWith("files-prune:"));
     }
 
     [Fact]
@@ -183,12 +195,16 @@ public class PageTests
         using var ctx = Harness.Pages(out var rt);
         var page = ctx.Render<Settings>();
         page.Find("#nm").Change("renamed-center");
+        // Shorter retention lowers protection: it waits out the delay instead.
+        page.Find("#kf").Change("2");
         var t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Save")).Click());
         var r = await Harness.Confirm(ctx);
         Assert.True(r.Ok, r.Detail);
         Assert.Equal("renamed-center", JsonStore.Load<CenterConfig>(CenterRuntime.ConfigPath).Name);
+        Assert.Equal(7, rt.Config.KeepFullDays);
+        Assert.Contains(rt.Config.Protect.Pending, c => c.Kind == "keep-full" && c.Value == "2");
 
-        page.Find("#lp").Change(Harness.FreePort().ToString());
+        await page.InvokeAsync(() => page.Find("#lp").Change(Harness.FreePort().ToString()));
         t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Test connection")).Click());
         Assert.False((await Harness.Confirm(ctx)).Ok);
         ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
@@ -196,8 +212,8 @@ public class PageTests
         ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
 
         // Telegram through its stand-in: the message arrives in the chat.
-        page.Find("#tt").Change("123456:test-token");
-        page.Find("#tc").Change("4242");
+        await page.InvokeAsync(() => page.Find("#tt").Change("123456:test-token"));
+        await page.InvokeAsync(() => page.Find("#tc").Change("4242"));
         t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Send test message")).Click());
         Assert.True((await Harness.Confirm(ctx)).Ok);
         var sent = await new HttpClient().GetStringAsync(Harness.Stubs + "/telegram/stub/messages?chat_id=4242");
@@ -215,7 +231,7 @@ public class PageTests
         Assert.True(ctx.Services.GetRequiredService<LicenseService>().Expired);
         Assert.Equal("", rt.Config.License.Token);
 
-        page.Find("#lk").Change("LMC-TEST-KEY");
+        await page.InvokeAsync(() => page.Find("#lk").Change("LMC-TEST-KEY"));
         ctx.Services.GetRequiredService<Components.Ui.UiFeedback>().Cancel();
         t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Activate")).Click());
         Assert.False((await Harness.Confirm(ctx)).Ok);
