@@ -127,7 +127,7 @@ public class CopyTests(FilesHost host)
                 new CenterSyncRequest { Commands = [FileCommands.Run(set.Id)] }, default);
             var seen = resp.Status.FileSets.Single(s => s.Id == set.Id);
             Assert.Equal(("Center docs", 2L, true), (seen.Name, seen.LiveFiles, seen.StoredBytes > 0));
-            await FilesHost.Until(() => Files.Job(set.Id).LastRunAt != before && !Files.IsRunning(set.Id), 60, "run from the Center");
+            await AgentHost.Until(() => Files.Job(set.Id).LastRunAt != before && !Files.IsRunning(set.Id), 60, "run from the Center");
             Assert.Equal(1, Files.Job(set.Id).LastChanged);
 
             // Paired: the page may not clean up; a cleanup signed by another key is refused, the Center's runs.
@@ -137,7 +137,7 @@ public class CopyTests(FilesHost host)
             host.Rt.EnqueueCommand(FileCommands.Prune(new PruneRequest { SetId = set.Id, KeepVersions = 1 }, stranger));
             await center.PostJsonAsync<CenterSyncResponse>(me, url, "/api/v1/center/sync",
                 new CenterSyncRequest { Commands = [FileCommands.Prune(new PruneRequest { SetId = set.Id, KeepVersions = 1 }, host.Center)] }, default);
-            await FilesHost.Until(() => Files.Job(set.Id).LastPrune is not null, 60, "cleanup from the Center");
+            await AgentHost.Until(() => Files.Job(set.Id).LastPrune is not null, 60, "cleanup from the Center");
             await Task.Delay(500);
             Assert.Equal(("center", 1), (Files.Job(set.Id).LastPrune!.By, Files.Job(set.Id).LastPrune!.VersionsRemoved));
         }

@@ -1,8 +1,6 @@
 extern alias stubs;
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using LanmeLia.Agent.Services;
 using LanmeLia.Core.Files;
 using LanmeLia.Core.Files.Plain;
@@ -18,18 +16,18 @@ namespace LanmeLia.Agent.Files.Tests;
 /// The stand-ins (account and file store, device sign-in, Drive, Graph) on a free loopback port,
 /// then one Agent started the way Program joins it, with its account server and oauth.json pointed
 /// at them. moto_server (S3) starts on first use. DataPaths is process-wide, so the collection
-/// shares this one Agent.
+/// shares this one Agent; a second PC's Agent runs in turn with it (<see cref="Switch"/>).
 /// </summary>
 public sealed class FilesHost : IDisposable
 {
     public const string Email = "user@example.com", Password = "pw-for-tests";
     public static readonly HttpClient Http = new();
     public string Data { get; } = Directory.CreateTempSubdirectory("lanmelia-files-").FullName;
-    public int InboundPort { get; } = FreePort();
+    public int InboundPort { get; } = AgentHost.FreePort();
     public string Stubs { get; }
-    public WebApplicationFactory<Program> Factory { get; }
-    public AgentRuntime Rt { get; }
-    public FileService Files { get; }
+    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    public AgentRuntime Rt { get; private set; } = null!;
+    public FileService Files { get; private set; } = null!;
     /// <summary>The Center's keys, as a paired Center holds them.</summary>
     public NodeIdentity Center { get; }
     private readonly WebApplication _stubs;
@@ -51,16 +49,21 @@ public sealed class FilesHost : IDisposable
         Environment.SetEnvironmentVariable("LANMELIA_OAUTH", oauth);
         OAuthApps.Reload();
 
-        Environment.SetEnvironmentVariable("LANMELIA_DATA", Data);
-        Directory.CreateDirectory(Path.Combine(Data, "agent"));
-        File.WriteAllText(Path.Combine(Data, "agent", "agent.config.json"),
-            $"{{\"uiPort\":{FreePort()},\"inboundPort\":{InboundPort},\"allowInbound\":true,\"language\":\"en\",\"cloudUrl\":\"{Stubs}/lanmelia\"}}");
-        Factory = new WebApplicationFactory<Program>();
-        Factory.UseKestrel();
-        Factory.StartServer();
+        Switch(Data, InboundPort);
+        Center = NodeIdentity.LoadOrCreate(Path.Combine(Data, "center.identity.json"));
+    }
+
+    /// <summary>
+    /// Stops the Agent running now and starts the one whose data folder is data: this PC's
+    /// (<see cref="Data"/>) or another's, which gets its first config here. Only one runs at a time.
+    /// </summary>
+    public void Switch(string data, int inboundPort = 0)
+    {
+        Factory?.Dispose();
+        Factory = AgentHost.Start(data, File.Exists(Path.Combine(data, "agent", "agent.config.json")) ? null
+            : $"{{\"uiPort\":{AgentHost.FreePort()},\"inboundPort\":{(inboundPort > 0 ? inboundPort : AgentHost.FreePort())},\"allowInbound\":true,\"language\":\"en\",\"cloudUrl\":\"{Stubs}/lanmelia\"}}");
         Rt = Factory.Services.GetRequiredService<AgentRuntime>();
         Files = Factory.Services.GetRequiredService<FileService>();
-        Center = NodeIdentity.LoadOrCreate(Path.Combine(Data, "center.identity.json"));
     }
 
     public string Dir(string name)
@@ -100,7 +103,7 @@ public sealed class FilesHost : IDisposable
     {
         var set = new FileSetConfig { Name = name, SourcePath = source, Store = store };
         Assert.Null(await Files.AddSetsAsync([set], password));
-        await Until(() => Files.Job(set.Id).LastRunAt is not null && !Files.IsRunning(set.Id), 60, "first run of " + name);
+        await AgentHost.Until(() => Files.Job(set.Id).LastRunAt is not null && !Files.IsRunning(set.Id), 60, "first run of " + name);
         Assert.True(Files.Job(set.Id).LastOk, Files.Job(set.Id).LastMessage);
         return set;
     }
@@ -110,7 +113,7 @@ public sealed class FilesHost : IDisposable
     {
         var before = Files.Job(id).LastRunAt;
         Files.RunNow(id);
-        await Until(() => Files.Job(id).LastRunAt != before && !Files.IsRunning(id), 60, "run of " + id);
+        await AgentHost.Until(() => Files.Job(id).LastRunAt != before && !Files.IsRunning(id), 60, "run of " + id);
     }
 
     /// <summary>The device sign-in as a person does it: the code shown, typed on the page, allowed.</summary>
@@ -134,7 +137,7 @@ public sealed class FilesHost : IDisposable
     {
         if (_s3 is null)
         {
-            var port = FreePort();
+            var port = AgentHost.FreePort();
             var root = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(root.FullName, "stubs", "flask_cors.py"))) root = root.Parent!;
             var start = new ProcessStartInfo("moto_server", $"-H 127.0.0.1 -p {port}") { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -159,25 +162,6 @@ public sealed class FilesHost : IDisposable
             Kind = StoreKind.S3, Endpoint = _s3, Region = "us-east-1", Bucket = bucket, AccessKey = "test",
             SecretProtected = Core.Services.Secret.Protect("test-secret"), Prefix = "pc1",
         };
-    }
-
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    public static async Task Until(Func<bool> done, int seconds, string what)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (sw.Elapsed.TotalSeconds > seconds) throw new TimeoutException(what);
-            await Task.Delay(100);
-        }
     }
 
     public void Dispose()

@@ -39,7 +39,7 @@ public class PageTests(FilesHost host)
 
         var set = host.Rt.Config.FileSets.Single(s => s.SourcePath == src);
         Assert.Equal((Path.GetFileName(src), dest), (set.Name, set.Store.Path));
-        await FilesHost.Until(() => File.Exists(Path.Combine(dest, "docs", "b.txt")), 30, "the first copy");
+        await AgentHost.Until(() => File.Exists(Path.Combine(dest, "docs", "b.txt")), 30, "the first copy");
         page.WaitForAssertion(() => Assert.Contains(set.Name, page.Find("table").TextContent));
     }
 }

@@ -71,38 +71,52 @@ public class RestoreSyncTests(FilesHost host)
     }
 
     [Fact]
-    public async Task Follow_a_set_get_its_files_see_a_change_keep_a_local_edit_then_stop()
+    public async Task A_second_Agent_follows_a_set_gets_its_files_sees_a_change_keeps_a_local_edit_then_stops()
     {
+        // This PC's Agent copies a folder to the vault.
         await host.PaidAccountAsync();
         var src = host.Source();
         var set = await host.AddAndRunAsync("Shared", src, Vault, "vault-password");
-        var found = (await Files.ListRemoteSetsAsync(Vault)).Single(s => s.SetId == set.Id);
-        Assert.Equal("Shared", found.Name);
-
+        var pc2 = host.Dir("pc2");
         var mirror = Path.Combine(host.Dir("mirror"), "here");
-        var sub = new FileSubscription { SetId = found.SetId, Store = Vault, TargetPath = mirror };
-        Assert.NotNull(await Files.AddSubscriptionAsync(sub, "wrong password"));
-        Assert.Null(await Files.AddSubscriptionAsync(sub, "vault-password"));
-        Assert.Equal("Shared", sub.SetName);
-        await FilesHost.Until(() => Files.Job(sub.Id).LastRunAt is not null && !Files.IsRunning(sub.Id), 60, "first sync");
-        Assert.Equal("bravo", File.ReadAllText(Path.Combine(mirror, "docs", "b.txt")));
-        Assert.NotNull(Files.Job(sub.Id).InSyncWith);
+        try
+        {
+            // Another PC's Agent, from its own data folder, signed in to the same account.
+            host.Switch(pc2);
+            Assert.DoesNotContain(host.Rt.Config.FileSets, s => s.Id == set.Id);
+            await host.PaidAccountAsync();
+            var found = (await Files.ListRemoteSetsAsync(Vault)).Single(s => s.SetId == set.Id);
+            Assert.Equal("Shared", found.Name);
+            var sub = new FileSubscription { SetId = found.SetId, Store = Vault, TargetPath = mirror };
+            Assert.NotNull(await Files.AddSubscriptionAsync(sub, "wrong password"));
+            Assert.Null(await Files.AddSubscriptionAsync(sub, "vault-password"));
+            Assert.Equal("Shared", sub.SetName);
+            await AgentHost.Until(() => Files.Job(sub.Id).LastRunAt is not null && !Files.IsRunning(sub.Id), 60, "first sync");
+            Assert.Equal("bravo", File.ReadAllText(Path.Combine(mirror, "docs", "b.txt")));
+            Assert.NotNull(Files.Job(sub.Id).InSyncWith);
+            File.WriteAllText(Path.Combine(mirror, "docs", "b.txt"), "edited here");
 
-        // Both sides change b.txt; the source also changes a.txt.
-        File.WriteAllText(Path.Combine(src, "a.txt"), "alpha 2");
-        File.WriteAllText(Path.Combine(src, "docs", "b.txt"), "bravo from the source");
-        File.WriteAllText(Path.Combine(mirror, "docs", "b.txt"), "edited here");
-        await host.RunAgainAsync(set.Id);
-        await host.RunAgainAsync(sub.Id);
-        Assert.True(Files.Job(sub.Id).LastOk, Files.Job(sub.Id).LastMessage);
-        Assert.Equal("alpha 2", File.ReadAllText(Path.Combine(mirror, "a.txt")));
-        Assert.Equal("bravo from the source", File.ReadAllText(Path.Combine(mirror, "docs", "b.txt")));
-        var conflict = Assert.Single(Directory.GetFiles(Path.Combine(mirror, "docs"), "b.conflict-*.txt"));
-        Assert.Equal("edited here", File.ReadAllText(conflict));
-        Assert.Contains(host.Rt.BuildStatus().FileSyncs, s => s.SetName == "Shared" && s.InSyncWith is not null);
+            // The first PC changes both files and copies them again.
+            host.Switch(host.Data);
+            File.WriteAllText(Path.Combine(src, "a.txt"), "alpha 2");
+            File.WriteAllText(Path.Combine(src, "docs", "b.txt"), "bravo from the source");
+            await host.RunAgainAsync(set.Id);
+            Assert.True(Files.Job(set.Id).LastOk, Files.Job(set.Id).LastMessage);
 
-        Files.RemoveSubscription(sub.Id);
-        Assert.Empty(host.Rt.Config.FileSubscriptions.Where(s => s.Id == sub.Id));
-        Assert.True(File.Exists(Path.Combine(mirror, "a.txt")));
+            // The second PC brings the change down and keeps its own edit as a conflict copy.
+            host.Switch(pc2);
+            await host.RunAgainAsync(sub.Id);
+            Assert.True(Files.Job(sub.Id).LastOk, Files.Job(sub.Id).LastMessage);
+            Assert.Equal("alpha 2", File.ReadAllText(Path.Combine(mirror, "a.txt")));
+            Assert.Equal("bravo from the source", File.ReadAllText(Path.Combine(mirror, "docs", "b.txt")));
+            var conflict = Assert.Single(Directory.GetFiles(Path.Combine(mirror, "docs"), "b.conflict-*.txt"));
+            Assert.Equal("edited here", File.ReadAllText(conflict));
+            Assert.Contains(host.Rt.BuildStatus().FileSyncs, s => s.SetName == "Shared" && s.InSyncWith is not null);
+
+            Files.RemoveSubscription(sub.Id);
+            Assert.DoesNotContain(host.Rt.Config.FileSubscriptions, s => s.Id == sub.Id);
+            Assert.True(File.Exists(Path.Combine(mirror, "a.txt")));
+        }
+        finally { host.Switch(host.Data); }
     }
 }

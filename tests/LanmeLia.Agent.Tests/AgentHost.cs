@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using LanmeLia.Agent.Services;
 using LanmeLia.Core.Models;
@@ -16,7 +13,7 @@ namespace LanmeLia.Agent.Tests;
 /// loopback ports, inbound port open), with its own data folder. DataPaths and AppLog are
 /// process-wide, so every test that touches the Agent shares this one.
 /// </summary>
-public sealed class AgentHost : IDisposable
+public sealed partial class AgentHost : IDisposable
 {
     public string Data { get; } = Directory.CreateTempSubdirectory("lanmelia-agent-").FullName;
     public int UiPort { get; } = FreePort();
@@ -30,13 +27,7 @@ public sealed class AgentHost : IDisposable
 
     public AgentHost()
     {
-        Environment.SetEnvironmentVariable("LANMELIA_DATA", Data);
-        Directory.CreateDirectory(Path.Combine(Data, "agent"));
-        File.WriteAllText(Path.Combine(Data, "agent", "agent.config.json"),
-            $"{{\"uiPort\":{UiPort},\"inboundPort\":{InboundPort},\"allowInbound\":true,\"language\":\"en\"}}");
-        Factory = new WebApplicationFactory<Program>();
-        Factory.UseKestrel();
-        Factory.StartServer();
+        Factory = Start(Data, $"{{\"uiPort\":{UiPort},\"inboundPort\":{InboundPort},\"allowInbound\":true,\"language\":\"en\"}}");
         Rt = Factory.Services.GetRequiredService<AgentRuntime>();
         Center = NodeIdentity.LoadOrCreate(Path.Combine(Data, "center.identity.json"));
         _db = new Lazy<MariaDbServer>(() => new MariaDbServer(Path.Combine(Data, "mariadb")));
@@ -59,25 +50,6 @@ public sealed class AgentHost : IDisposable
         plan.AgentId = Rt.Identity.NodeId;
         var json = JsonStore.Serialize(plan);
         return new SignedPlan { PlanJson = json, Signature = Convert.ToBase64String(Center.Sign(Encoding.UTF8.GetBytes(json))) };
-    }
-
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    public static async Task Until(Func<bool> done, int seconds, string what)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (sw.Elapsed.TotalSeconds > seconds) throw new TimeoutException(what);
-            await Task.Delay(200);
-        }
     }
 
     public void Dispose()
