@@ -109,7 +109,8 @@ public class RestoreSyncTests(FilesHost host)
             Assert.True(Files.Job(sub.Id).LastOk, Files.Job(sub.Id).LastMessage);
             Assert.Equal("alpha 2", File.ReadAllText(Path.Combine(mirror, "a.txt")));
             Assert.Equal("bravo from the source", File.ReadAllText(Path.Combine(mirror, "docs", "b.txt")));
-            var conflict = Assert.Single(Directory.GetFiles(Path.Combine(mirror, "docs"), "b.conflict-*.txt"));
+            var conflict = Assert.Single(Directory.GetFiles(mirror, "*.conflict-*", SearchOption.AllDirectories));
+            Assert.Matches(@"b\.conflict-\d{8}-\d{6}\.txt$", conflict);
             Assert.Equal("edited here", File.ReadAllText(conflict));
             Assert.Contains(host.Rt.BuildStatus().FileSyncs, s => s.SetName == "Shared" && s.InSyncWith is not null);
 
