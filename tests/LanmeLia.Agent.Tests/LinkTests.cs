@@ -47,7 +47,8 @@ public class LinkTests(AgentHost host)
         Assert.Equal("", host.Rt.LinkError);
         Assert.Equal(host.Rt.Config.Name, center.LastStatus!.Name);
         Assert.Equal(7, host.Rt.CurrentPlan()!.Version);
-        Assert.Contains("files-run:set1", host.Rt.FileCommandQueue);
+        // FileService takes the queue every few seconds, so the log is where the command is seen to arrive.
+        Assert.Contains(AppLog.Snapshot(200), e => e.Source == "link" && e.Message.EndsWith("(set1)"));
         Assert.NotNull(host.Rt.Config.Center!.LastContact);
         Assert.Equal(bytes, center.Parts[item.JobId].ToArray());
         Assert.Empty(host.Rt.Spool.List());
@@ -83,7 +84,8 @@ public class LinkTests(AgentHost host)
             new CenterSyncRequest { Plan = host.Sign(Plan(9)), Commands = ["files-run:set2"] }, default);
         Assert.Equal(9, sync.Status.PlanVersion);
         Assert.Single(sync.Status.Spool, s => s.JobId == item.JobId);
-        Assert.Contains("files-run:set2", host.Rt.FileCommandQueue);
+        // FileService takes the queue every few seconds, so the log is where the command is seen to arrive.
+        Assert.Contains(AppLog.Snapshot(200), e => e.Source == "link" && e.Message.EndsWith("(set2)"));
 
         var head = await client.GetBytesAsync(agent, host.Inbound, $"/api/v1/center/spool/{item.JobId}?offset=0&count=1000", default);
         var tail = await client.GetBytesAsync(agent, host.Inbound, $"/api/v1/center/spool/{item.JobId}?offset=1000&count=8388608", default);
