@@ -361,7 +361,7 @@ public partial class FileService : BackgroundService
             return await PlainJobs.BackupAsync(Target(set.Store), set, manifest, p, ct, Options());
         }
         if (await EntitlementProblemAsync(ct) is { } why) throw new InvalidOperationException(why);
-        var repo = await FileRepo.OpenAsync(Store(set.Store), set.Id, Key(set.Id), ct);
+        var repo = await OpenRepoAsync(set.Id, ct);
         RunResult r;
         using (var cache = new ChunkCache(ChunkCachePath(set.Id)))
         {
