@@ -143,4 +143,22 @@ public class CopyTests(FilesHost host)
         }
         finally { host.Rt.Config.Center = null; }
     }
+
+    [Fact]
+    public async Task Center_cleanup_of_a_plain_set_is_refused_and_the_refusal_goes_back_as_its_last_cleanup()
+    {
+        host.Rt.Config.UsageEmail = "me@example.com";
+        host.Rt.Config.UsageConsentAt = DateTime.UtcNow;
+        var set = await host.AddAndRunAsync("Plain", host.Source(), new StoreConfig { Kind = StoreKind.Folder, Path = host.Dir("dest") });
+        host.Rt.Config.Center = new CenterLink { Mode = ConnectionMode.CenterCallsAgent, Peer = host.Center.ToPeer("Test Center"), Confirmed = true, PairedAt = DateTime.Now };
+        try
+        {
+            host.Rt.EnqueueCommand(FileCommands.Prune(new PruneRequest { SetId = set.Id, KeepVersions = 1, OldOlderThanDays = 0, DryRun = true }, host.Center));
+            await AgentHost.Until(() => Files.Job(set.Id).LastPrune is not null, 60, "the answer to the Center's cleanup");
+            var last = Files.Job(set.Id).LastPrune!;
+            Assert.Equal(("center", true, "A plain copy has no catalog."), (last.By, last.DryRun, last.Message));
+            Assert.Same(last, host.Rt.BuildStatus().FileSets.Single(s => s.Id == set.Id).LastPrune);
+        }
+        finally { host.Rt.Config.Center = null; }
+    }
 }

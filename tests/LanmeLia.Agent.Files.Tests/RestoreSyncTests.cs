@@ -1,5 +1,8 @@
+using Bunit;
+using LanmeLia.Agent.Components.Pages;
 using LanmeLia.Agent.Services;
 using LanmeLia.Core.Files;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace LanmeLia.Agent.Files.Tests;
 
@@ -114,7 +117,14 @@ public class RestoreSyncTests(FilesHost host)
             Assert.Equal("edited here", File.ReadAllText(conflict));
             Assert.Contains(host.Rt.BuildStatus().FileSyncs, s => s.SetName == "Shared" && s.InSyncWith is not null);
 
-            Files.RemoveSubscription(sub.Id);
+            // Stop following from the /files/sync page, as a person does.
+            using var ctx = new BunitContext();
+            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            ctx.Services.AddSingleton(host.Rt);
+            ctx.Services.AddSingleton(Files);
+            var page = ctx.Render<FilesSync>();
+            page.FindAll("button").First(b => b.TextContent.Contains("Remove…")).Click();
+            page.FindAll("button").First(b => b.TextContent.Contains("Stop following")).Click();
             Assert.DoesNotContain(host.Rt.Config.FileSubscriptions, s => s.Id == sub.Id);
             Assert.True(File.Exists(Path.Combine(mirror, "a.txt")));
         }

@@ -12,7 +12,7 @@ public class ApiTests
     static HttpClient Plain() => new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
 
     [Fact]
-    public async Task Login_is_served_and_the_refused_licence_keeps_every_page_on_license()
+    public async Task Login_is_served_and_the_refused_licence_keeps_every_page_on_license_but_sign_out()
     {
         using var app = new CenterApp();
         using var http = Plain();
@@ -30,6 +30,14 @@ public class ApiTests
         req = new HttpRequestMessage(HttpMethod.Get, app.Ui + "/license");
         req.Headers.Add("Cookie", cookie);
         Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(req)).StatusCode);
+
+        // Sign out still works while locked: the same cookie then meets the sign-in page.
+        foreach (var path in new[] { "/logout", "/settings" })
+        {
+            req = new HttpRequestMessage(HttpMethod.Get, app.Ui + path);
+            req.Headers.Add("Cookie", cookie);
+            Assert.Equal("/login", (await http.SendAsync(req)).Headers.Location?.ToString());
+        }
 
         // The Agent port serves the API alone.
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(app.Api + "/login")).StatusCode);

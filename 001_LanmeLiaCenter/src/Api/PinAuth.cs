@@ -33,9 +33,9 @@ public static class PinAuth
                                             : L.F("License · {0} Agent slots · expires {1}", "Giấy phép · {0} suất Agent · hết hạn {1}", license.Slots, license.ExpiresAt?.ToString(L.DateFmt, CultureInfo.InvariantCulture) ?? "—"))
                 + L.T(" · Forgot the PIN? Run reset-pin-center.cmd as administrator on this machine.", " · Quên PIN? Chạy reset-pin-center.cmd bằng quyền quản trị trên máy này."),
             // Lapsed trial/license: lock the UI and serve only a read-only license page (plus the static
-            // assets the page loads, so it renders styled).
+            // assets the page loads, so it renders styled). Sign-out stays open: it unlocks nothing.
             RedirectAfterAuth = path => license.Expired
-                && !path.StartsWithSegments("/license")
+                && !path.StartsWithSegments("/license") && !path.StartsWithSegments("/logout")
                 && !path.StartsWithSegments("/_blazor") && !path.StartsWithSegments("/_framework") && !path.StartsWithSegments("/app.js")
                 ? "/license" : null,
         });

@@ -302,6 +302,13 @@ public partial class FileService : BackgroundService
                     catch (Exception e) when (e is not OperationCanceledException)
                     {
                         AppLog.Warn(L.F("Cleanup from the Center failed: {0}", "Dọn dẹp theo lệnh Center lỗi: {0}", e.Message), "files");
+                        // The Center reads its answer from the set's LastPrune, so a failure goes back that way too.
+                        if (Config.FileSets.Any(s => s.Id == req.SetId))
+                        {
+                            Job(req.SetId).LastPrune = new PruneResult { DryRun = req.DryRun, By = "center", Message = e.Message };
+                            SaveState();
+                            _rt.Notify();
+                        }
                     }
                 }, ct);
             }
