@@ -193,6 +193,7 @@ public class PageTests
     public async Task Settings_saves_the_config_and_reports_db_and_telegram_test_failures()
     {
         using var ctx = Harness.Pages(out var rt);
+        rt.Config.Verify.Enabled = true;
         var page = ctx.Render<Settings>();
         page.Find("#nm").Change("renamed-center");
         // Shorter retention lowers protection: it waits out the delay instead.
@@ -203,6 +204,13 @@ public class PageTests
         Assert.Equal("renamed-center", JsonStore.Load<CenterConfig>(CenterRuntime.ConfigPath).Name);
         Assert.Equal(7, rt.Config.KeepFullDays);
         Assert.Contains(rt.Config.Protect.Pending, c => c.Kind == "keep-full" && c.Value == "2");
+        // After a save, unticking daily verification on the form is held like any lowering change.
+        await page.InvokeAsync(() => page.FindAll("input[type=checkbox]")[2].Change(false));
+        Assert.True(rt.Config.Verify.Enabled);
+        t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Save")).Click());
+        Assert.True((await Harness.Confirm(ctx)).Ok);
+        Assert.True(rt.Config.Verify.Enabled);
+        Assert.Contains(rt.Config.Protect.Pending, c => c.Kind == "verify-off");
 
         await page.InvokeAsync(() => page.Find("#lp").Change(Harness.FreePort().ToString()));
         t = page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Test connection")).Click());

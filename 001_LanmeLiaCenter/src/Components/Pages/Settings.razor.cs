@@ -99,9 +99,11 @@ public partial class Settings
             { saved.NetLimitFrom = ""; saved.NetLimitTo = ""; }
         // Called after the limit fields are set so the new limits take effect without a restart.
         Rt.ApplyNetLimits();
-        saved.LocalDb = c.LocalDb;
-        saved.Verify = c.Verify;
-        saved.Telegram = c.Telegram;
+        // Stored as copies so later form edits do not reach the live config before Apply.
+        var copy = JsonStore.Deserialize<CenterConfig>(JsonStore.Serialize(c))!;
+        saved.LocalDb = copy.LocalDb;
+        saved.Verify = copy.Verify;
+        saved.Telegram = copy.Telegram;
         // The lost-contact alert never fires sooner than 10 minutes.
         saved.LateAlertMinutes = System.Math.Max(10, c.LateAlertMinutes);
         Rt.SaveConfig();
@@ -124,6 +126,25 @@ public partial class Settings
     [Inject] private RestoreService Restore { get; set; } = default!;
 
     /// <summary>
+    /// The checks that run before Save and the test buttons apply the form; gives the message of
+    /// the first failed check, or null.
+    /// </summary>
+    private string? Invalid()
+    {
+        if (Util.ParseHm(c.Verify.At) == null)
+            return L.T("The verification time must be HH:mm", "Giờ khôi phục thử phải dạng HH:mm");
+        // Also proves the path is usable; an existing folder is not an error.
+        try { System.IO.Directory.CreateDirectory(c.StoragePath); }
+        catch (System.Exception ex)
+        {
+            return L.T("Could not create the storage folder: ", "Không tạo được thư mục kho: ") + ex.Message;
+        }
+        if (c.MariabackupPath.Trim().Length > 0 && !BackupTool.IsBackupToolName(c.MariabackupPath.Trim()))
+            return L.T("The mariabackup path must point to mariabackup or mariadb-backup", "Đường dẫn mariabackup phải trỏ tới file mariabackup hoặc mariadb-backup");
+        return null;
+    }
+
+    /// <summary>
     /// All checks run before Apply, so a failed check saves nothing.
     /// </summary>
     private Task Save() => Ui.Run(new()
@@ -134,25 +155,12 @@ public partial class Settings
         WorkingText = L.T("Saving settings…", "Đang lưu cài đặt…"),
     }, () =>
     {
-        if (Util.ParseHm(c.Verify.At) == null)
+        var bad = Invalid();
+        if (bad != null)
         {
-            msg = L.T("The verification time must be HH:mm", "Giờ khôi phục thử phải dạng HH:mm");
+            msg = bad;
             msgOk = false;
-            return UiFeedback.Result.Fail(L.T("Not saved", "Chưa lưu được"), msg);
-        }
-        // Also proves the path is usable; an existing folder is not an error.
-        try { System.IO.Directory.CreateDirectory(c.StoragePath); }
-        catch (System.Exception ex)
-        {
-            msg = L.T("Could not create the storage folder: ", "Không tạo được thư mục kho: ") + ex.Message;
-            msgOk = false;
-            return UiFeedback.Result.Fail(L.T("Not saved", "Chưa lưu được"), msg);
-        }
-        if (c.MariabackupPath.Trim().Length > 0 && !BackupTool.IsBackupToolName(c.MariabackupPath.Trim()))
-        {
-            msg = L.T("The mariabackup path must point to mariabackup or mariadb-backup", "Đường dẫn mariabackup phải trỏ tới file mariabackup hoặc mariadb-backup");
-            msgOk = false;
-            return UiFeedback.Result.Fail(L.T("Not saved", "Chưa lưu được"), msg);
+            return UiFeedback.Result.Fail(L.T("Not saved", "Chưa lưu được"), bad);
         }
         Apply();
         // A plain save gives no detail text; pending or restart notices are passed on.
@@ -170,6 +178,13 @@ public partial class Settings
     }, async () =>
     {
         // Saves first so the test uses what is on the form.
+        var bad = Invalid();
+        if (bad != null)
+        {
+            msg = bad;
+            msgOk = false;
+            return UiFeedback.Result.Fail(L.T("Not saved", "Chưa lưu được"), bad);
+        }
         Apply();
         (dbOk, dbMsg) = await Restore.TestLocalDbAsync();
         return dbOk
@@ -185,6 +200,13 @@ public partial class Settings
         WorkingText = L.T("Sending a test message…", "Đang gửi tin thử…"),
     }, async () =>
     {
+        var bad = Invalid();
+        if (bad != null)
+        {
+            msg = bad;
+            msgOk = false;
+            return UiFeedback.Result.Fail(L.T("Not saved", "Chưa lưu được"), bad);
+        }
         Apply();
         var ok = await Telegram.SendAsync(Secret.Unprotect(Rt.Config.Telegram.BotTokenProtected),
             Rt.Config.Telegram.ChatId, L.F("LanmeLia · {0}: test message OK", "LanmeLia · {0}: gửi thử OK", Rt.Config.Name));
