@@ -95,7 +95,8 @@ public partial class OffsiteService : BackgroundService
 
                 // The late check runs after both success and failure, since a failing store is
                 // exactly when copies fall behind.
-                await LateAlertAsync();
+                try { await LateAlertAsync(); }
+                catch (Exception e) { AppLog.Warn(e.Message, "offsite"); }
             }
             try { await Task.Delay(TimeSpan.FromSeconds(20), ct); }
             catch (OperationCanceledException) { break; }
