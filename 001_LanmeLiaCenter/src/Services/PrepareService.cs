@@ -98,6 +98,8 @@ public class PrepareService : BackgroundService
         {
             // Job 42 gives "full_00042"; any leftover from an earlier attempt is removed first.
             var dir = Path.Combine(preDir, $"full_{job.JobId:00000}");
+            // When this full is already the current prepared copy, build beside it so that copy stays until the new one is ready.
+            if (string.Equals(dir, p.Dir, StringComparison.OrdinalIgnoreCase)) dir += "_b";
             Util.TryDeleteDir(dir);
             _rt.SetActivity(agentId, L.F("Extracting full #{0}…", "Giải nén full #{0}…", job.JobId));
             await BackupFiles.ExtractAsync(_rt, a, job, dir, ct);
