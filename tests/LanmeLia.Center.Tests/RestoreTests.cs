@@ -87,5 +87,11 @@ public class RestoreTests
         var rec = Assert.Single(a.RestoreHistory);
         Assert.True(rec.Ok, rec.Message);
         Assert.Equal("tea,rice", db.Sql("SELECT GROUP_CONCAT(what ORDER BY id) FROM shop_back.orders").Trim());
+
+        // A later full whose archive is gone is refused, not restored from the older full.
+        a.History.Add(new JobRecord { JobId = 2, Kind = BackupKind.Full, Ok = true, Time = DateTime.Now, StoredPath = stored + ".gone", Databases = "shop" });
+        app.Get<RestoreService>().Enqueue(new RestoreRequest { AgentId = a.Id, JobId = 2, Database = "shop", TargetName = "shop_two" });
+        for (var i = 0; i < 600 && a.RestoreHistory.Count < 2; i++) await Task.Delay(100);
+        Assert.False(a.RestoreHistory[1].Ok);
     }
 }

@@ -231,9 +231,9 @@ public class RestoreService : BackgroundService
                 throw new Exception(L.F("The backup chain is broken at #{0} — choose another point in time", "Chuỗi backup bị đứt ở #{0} — chọn thời điểm khác", h.JobId));
             inc.Add(h); need = h.JobId;
         }
-        // When the chosen backup is an incremental, the walk must end exactly on it. Otherwise the
+        // The walk must end exactly on the chosen backup, full or incremental. Otherwise the
         // restored state would be older than the one requested.
-        if (need != jobId && backup.Kind == BackupKind.Incremental)
+        if (need != jobId)
             throw new Exception(L.T("The backup chain does not reach the selected point in time", "Chuỗi backup không tới được thời điểm đã chọn"));
 
         Step(5, L.F("Extracting full #{0}…", "Giải nén full #{0}…", full.JobId), true);
