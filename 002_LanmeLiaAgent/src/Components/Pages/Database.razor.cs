@@ -22,6 +22,7 @@ public class Database : LiveComponent
     private List<string> missing = [];
     private string grantSql = "";
     private string? toolFound;
+    private string testedVersion = "";
     private string host = "";
     private string user = "";
     /// <summary>
@@ -135,7 +136,7 @@ public class Database : LiveComponent
                 ? L.F("Backup tool: {0}", "Công cụ backup: {0}", this.toolFound)
                 : L.F("No mariabackup matching server version {0} was found. Install the MariaDB {0} package on this machine (only the bin folder is needed) or enter the path above.",
                       "Chưa tìm thấy mariabackup cùng phiên bản {0} với server. Cài gói MariaDB {0} trên máy này (chỉ cần thư mục bin) hoặc nhập đường dẫn ở trên.",
-                      BackupTool.MajorMinor(Rt.DbVersion)));
+                      BackupTool.MajorMinor(this.testedVersion)));
             builder.CloseElement();
             builder.CloseElement();
         }
@@ -274,6 +275,7 @@ public class Database : LiveComponent
             // The note is green only for MariaDB with no missing privileges. A working MySQL
             // connection still shows as an error.
             this.messageOk = isMaria && this.missing.Count == 0;
+            this.testedVersion = version;
             // Mapping "not found" to "" shows the install warning instead of hiding the note.
             this.toolFound = BackupTool.Find(version, this.toolPath)
                              ?? "";
