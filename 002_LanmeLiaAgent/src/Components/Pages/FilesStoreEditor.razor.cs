@@ -194,6 +194,7 @@ public class FilesStoreEditor : ComponentBase, IDisposable
         // AccessKey and Prefix are left as they were.
         Store.Path = "";
         Store.SecretProtected = "";
+        secret = "";
         Store.Account = "";
         if (Store.IsCloudDrive)
         {
