@@ -9,7 +9,9 @@ namespace LanmeLia.Agent.Tests;
 /// </summary>
 public sealed class MariaDbServer : IDisposable
 {
-    public const string User = "sb", Password = "sb-test-pw";
+    // The '#' would start a comment in an unquoted option-file value, so every backup shows
+    // that mariabackup gets the password whole.
+    public const string User = "sb", Password = "sb-test#pw";
     public int Port { get; } = AgentHost.FreePort();
     private readonly string _dir;
     private readonly Process _proc;

@@ -102,7 +102,8 @@ public class BackupEngine
             // File cấu hình tạm (có mật khẩu → ngoài thư mục backup, xoá ngay sau đó)
             cnfPath = Path.Combine(workDir, "." + dirName + ".cnf");
             var password = _rt.DbPassword;
-            var cnf = $"[mariabackup]\nhost={cfg.Db.Host}\nport={cfg.Db.Port}\nuser={cfg.Db.User}\npassword={password}\n";
+            var cnfPassword = "\"" + password.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            var cnf = $"[mariabackup]\nhost={cfg.Db.Host}\nport={cfg.Db.Port}\nuser={cfg.Db.User}\npassword={cnfPassword}\n";
             await File.WriteAllTextAsync(cnfPath, cnf, ct);
             // Restricts the file to the owner on Unix. On Windows it keeps the folder's inherited
             // rights.
