@@ -209,11 +209,15 @@ public static class EvveRo
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             req.Headers.TryAddWithoutValidation("Accept-Language", L.Lang);
             using var res = await ObjectStores.Client.SendAsync(req, ct);
-            // A body that deserializes to null returns null, even on a 401.
+            // A body that deserializes to null returns null, except on a 401, which still yields a signed-out result.
             var info = JsonStore.Deserialize<FilesAccountInfo>(await res.Content.ReadAsStringAsync(ct));
             if (info == null)
             {
-                return null;
+                if (res.StatusCode != System.Net.HttpStatusCode.Unauthorized)
+                {
+                    return null;
+                }
+                info = new FilesAccountInfo();
             }
             // A 401 overrides whatever the body claimed, but keeps any server message.
             if (res.StatusCode == System.Net.HttpStatusCode.Unauthorized)
