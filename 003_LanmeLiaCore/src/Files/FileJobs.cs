@@ -384,8 +384,9 @@ public static class FileJobs
         }
 
         // Seen was reset before the walk, so any entry still unseen after it is stamped Old with
-        // this run's time. This happens only when no fatal error was latched.
-        if (fatal == null)
+        // this run's time. This happens only when no fatal error was latched and every folder
+        // could be read.
+        if (fatal == null && walkErrors.Count == 0)
             foreach (var (rel, e) in cat.Files)
                 if (!e.IsOld && !e.Seen) { e.Del = now; cat.Touch(rel); res.Deleted++; /* only became Old now */ }
 

@@ -177,9 +177,10 @@ public static class PlainJobs
             // 3) deletions: files gone from the source — mark them; the copy stays
             var now = DateTime.UtcNow.Ticks;
             // Only records not yet marked are stamped, so a deletion time is set once and never
-            // refreshed by later runs.
-            foreach (var r in manifest.All)
-                if (!r.Value.Seen && r.Value.DelTicks == 0) { manifest.Set(r.Key, r.Value.Size, r.Value.MTicks, now); res.Deleted++; }
+            // refreshed by later runs. A folder that could not be read marks nothing.
+            if (walkErrors.Count == 0)
+                foreach (var r in manifest.All)
+                    if (!r.Value.Seen && r.Value.DelTicks == 0) { manifest.Set(r.Key, r.Value.Size, r.Value.MTicks, now); res.Deleted++; }
 
             // 4) clean up old copies older than KeepOldDays
             if (set.KeepOldDays > 0)
