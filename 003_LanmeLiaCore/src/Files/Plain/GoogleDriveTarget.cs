@@ -85,6 +85,7 @@ public sealed class GoogleDriveTarget : CloudTarget
             if (id.Length == 0) throw new StoreHttpException(resp.Status, L.F("{0} did not return the new folder", "{0} không trả về thư mục vừa tạo", Provider));
             // Marking the folder as new lets KidsAsync and ListAsync skip listing it.
             _fresh[id] = 1; // just created, so known to be empty
+            _fresh.TryRemove(parent, out _); // the parent now holds this folder
             kids[name] = new Kid(id, true);
             return id;
         });
@@ -290,6 +291,8 @@ public sealed class GoogleDriveTarget : CloudTarget
         // Recording the file means a later put of the same name patches it, rather than creating a
         // second file of that name.
         if (id.Length > 0) kids[name] = new Kid(id, false);
+        // The folder now holds this file, so it is no longer known to be empty.
+        _fresh.TryRemove(dirId, out _);
     }
 
     /// <summary>

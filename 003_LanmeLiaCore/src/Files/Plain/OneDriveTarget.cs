@@ -206,6 +206,8 @@ public sealed class OneDriveTarget : CloudTarget
         string full = Join(Folder, rel);
         // The parent must exist before either the move or the upload.
         await FolderIdAsync(Join(Folder, DirOf(rel)), ct);
+        // The folder is no longer known to be empty, so ListAsync lists it again.
+        _fresh.TryRemove(Folder, out _);
 
         // A 404 or 409 from the move does not stop the upload, which then replaces whatever is
         // still in place.
