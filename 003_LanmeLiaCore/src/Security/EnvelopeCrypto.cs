@@ -82,6 +82,8 @@ public static class EnvelopeCrypto
             // gives two full chunks and no trailing empty one. An empty file gives a single
             // zero-length chunk flagged last.
             bool last = total >= length;
+            // A short read means the source ended before the length taken at the start.
+            if (!last && n < buf.Length) throw new IOException(L.T("The source file shrank while encrypting", "File nguồn bị thu nhỏ trong khi mã hoá"));
             var nonce = Nonce(idx);
             // GCM ciphertext is the same length as the plaintext, so outBuf needs no extra room.
             aes.Encrypt(nonce, buf.AsSpan(0, n), outBuf.AsSpan(0, n), tag, Aad(idx, last));
