@@ -114,6 +114,6 @@ public static class SafeSql
     static readonly Regex Head = new(@"^\s*CREATE\s+TABLE\s+(IF\s+NOT\s+EXISTS\s+)?\uE000\s*\(", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     static readonly Regex Banned = new(@"\b(SELECT|UNION|HANDLER|LOAD|INTO|OUTFILE|DUMPFILE)\b|\bDATA\s+DIRECTORY\b|\bINDEX\s+DIRECTORY\b|\bCONNECTION\s*=|\bTABLESPACE\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    static readonly Regex Engine = new(@"\bENGINE\s*=\s*(\w+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    static readonly Regex Engine = new(@"\bENGINE\b\s*=?\s*(\w+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     static readonly Regex VersionedComment = new(@"^M?!\d{5,6}\s", RegexOptions.Compiled);
 }
