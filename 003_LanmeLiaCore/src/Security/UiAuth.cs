@@ -114,6 +114,10 @@ public static class UiAuth
                 // PIN đầu tiên chỉ đặt được từ chính máy này.
                 if (!IPAddress.IsLoopback(ip))
                     return Html(Page(o, ctx, L.T("The first PIN can only be set from this machine itself (open http://localhost on it)", "PIN đầu tiên chỉ đặt được từ chính máy này (mở http://localhost trên máy đó)")));
+                // Trình duyệt gửi Origin khi POST form: chỉ nhận form gửi từ chính trang này.
+                var origin = ctx.Request.Headers["Origin"].ToString();
+                if (origin.Length != 0 && !string.Equals(origin, $"{ctx.Request.Scheme}://{ctx.Request.Host}", StringComparison.OrdinalIgnoreCase))
+                    return Html(Page(o, ctx, L.T("The first PIN can only be set from this interface's own page", "PIN đầu tiên chỉ đặt được từ chính trang của giao diện này")));
                 var pin2 = (form["pin2"].ToString() ?? "").Trim();
                 if (pin.Length < 6) return Html(Page(o, ctx, L.T("Use at least 6 characters", "Dùng ít nhất 6 ký tự")));
                 if (pin != pin2) return Html(Page(o, ctx, L.T("The two entries do not match", "Hai lần nhập không giống nhau")));
