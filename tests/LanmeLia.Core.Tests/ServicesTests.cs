@@ -123,3 +123,18 @@ public class AppLogTests
     [InlineData("abcdefgh", 3, "abc")]
     public void CleanMakesOneShortLine(string? s, int max, string want) => Assert.Equal(want, AppLog.Clean(s, max));
 }
+
+public class ZipTests
+{
+    [Fact]
+    public async Task AFileThatCannotBeOpenedFailsTheZipInsteadOfHangingIt()
+    {
+        var dir = Directory.CreateTempSubdirectory("lanmelia-zip-").FullName;
+        File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+        // Listed like a file, but opening it finds nothing.
+        File.CreateSymbolicLink(Path.Combine(dir, "gone.txt"), Path.Combine(dir, "nowhere"));
+        var run = ParallelZip.CreateAsync(dir, dir + ".zip", System.IO.Compression.CompressionLevel.Fastest, 2);
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(30_000)));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => run);
+    }
+}

@@ -51,6 +51,7 @@ public static class ParallelZip
                 // folders.
                 var tmp = Path.Combine(tmpDir, i.ToString("D6") + ".dfl");
                 var crc = new Crc32();
+                long size = 0;
                 await using (var src = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20, useAsync: true))
                 await using (var dst = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true))
                 await using (var dfl = level == CompressionLevel.NoCompression ? (Stream)dst : new DeflateStream(dst, level, leaveOpen: true))
@@ -61,12 +62,13 @@ public static class ParallelZip
                     {
                         // CRC-32 covers the uncompressed bytes, as ZIP requires.
                         crc.Append(buf.AsSpan(0, n));
+                        size += n;
                         await dfl.WriteAsync(buf.AsMemory(0, n), token);
                     }
                 }
                 // CompSize is read after the streams are disposed, so the final DEFLATE block is
                 // already flushed into the part.
-                entries[i] = new Entry { Name = rel, Crc = crc.GetCurrentHashAsUInt32(), Size = fi.Length, CompSize = new FileInfo(tmp).Length, Tmp = tmp, Time = fi.LastWriteTime };
+                entries[i] = new Entry { Name = rel, Crc = crc.GetCurrentHashAsUInt32(), Size = size, CompSize = new FileInfo(tmp).Length, Tmp = tmp, Time = fi.LastWriteTime };
                 // The entry is stored before the release, so the writer never sees a half-filled
                 // slot.
                 ready[i].Release();
@@ -78,7 +80,9 @@ public static class ParallelZip
             var central = new MemoryStream();
             for (int i = 0; i < files.Count; i++)
             {
-                await ready[i].WaitAsync(ct);
+                var gate = ready[i].WaitAsync(ct);
+                if (await Task.WhenAny(gate, compressTask) != gate) await compressTask;
+                await gate;
                 var e = entries[i];
                 // The offset must be taken before the header; the central directory points at the
                 // header start.
