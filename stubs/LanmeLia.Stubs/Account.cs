@@ -1,5 +1,5 @@
 // Stands in for the LanmeLia account and file store the Agent signs in to (AgentConfig.CloudUrl;
-// EvveRo and EvveRoStore): /v1/device/login for the one account given at start, /v1/device/logout,
+// CloudAccount and CloudFilesStore): /v1/device/login for the one account given at start, /v1/device/logout,
 // /v1/files/info and /v1/files/activate, and the objects under /v1/files/o/{key} and /v1/files/list,
 // kept on disk with the bytes used counted. The account is unpaid — not entitled, so writes are
 // refused with 402 — until a test's own call to POST /stub/entitle says otherwise.

@@ -48,7 +48,7 @@ public class CopyTests(FilesHost host)
         await host.EntitleAsync(false);
         if (!host.Rt.Config.CloudSignedIn) Assert.Null(await Files.LoginAsync(FilesHost.Email, FilesHost.Password));
         await Files.RefreshAccountAsync();
-        var vault = new StoreConfig { Kind = StoreKind.EvveRo };
+        var vault = new StoreConfig { Kind = StoreKind.Cloud };
         var refused = await Files.AddSetsAsync([new FileSetConfig { Name = "Unpaid", SourcePath = host.Source(), Store = vault }], "vault-password");
         Assert.Contains("no paid plan", refused);
         Assert.NotNull(Files.BlockedReason());
@@ -114,7 +114,7 @@ public class CopyTests(FilesHost host)
     {
         await host.PaidAccountAsync();
         var src = host.Source();
-        var set = await host.AddAndRunAsync("Center docs", src, new StoreConfig { Kind = StoreKind.EvveRo }, "vault-password");
+        var set = await host.AddAndRunAsync("Center docs", src, new StoreConfig { Kind = StoreKind.Cloud }, "vault-password");
         File.WriteAllText(Path.Combine(src, "a.txt"), "alpha 2");
         host.Rt.Config.Center = new CenterLink { Mode = ConnectionMode.CenterCallsAgent, Peer = host.Center.ToPeer("Test Center"), Confirmed = true, PairedAt = DateTime.Now };
         try

@@ -11,7 +11,7 @@ namespace LanmeLia.Agent.Files.Tests;
 public class RestoreSyncTests(FilesHost host)
 {
     private FileService Files => host.Files;
-    private static readonly StoreConfig Vault = new() { Kind = StoreKind.EvveRo };
+    private static readonly StoreConfig Vault = new() { Kind = StoreKind.Cloud };
 
     /// <summary>A vault set run three times: a.txt then changed, docs/b.txt then deleted (Old).</summary>
     private async Task<(FileSetConfig Set, string Src, DateTime FirstRun)> HistoryAsync()

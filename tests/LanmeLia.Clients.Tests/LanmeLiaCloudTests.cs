@@ -5,7 +5,7 @@ using LanmeLia.Core.Services;
 
 namespace LanmeLia.Clients.Tests;
 
-/// <summary>The LanmeLia off-site vault (VaultCloudStore) and the Agent's account and file store (EvveRo, EvveRoStore).</summary>
+/// <summary>The LanmeLia off-site vault (VaultCloudStore) and the Agent's account and file store (CloudAccount, CloudFilesStore).</summary>
 public class LanmeLiaCloudTests
 {
     private static readonly CancellationToken Ct = CancellationToken.None;
@@ -48,20 +48,20 @@ public class LanmeLiaCloudTests
     public async Task Account_sign_in_then_file_store_refuses_unpaid_and_keeps_objects_once_paid()
     {
         var b = await Stand.BaseAsync() + "/lanmelia";
-        var wrong = await EvveRo.LoginAsync(b, Stand.Email, "wrong", "m1", "pc", Ct);
+        var wrong = await CloudAccount.LoginAsync(b, Stand.Email, "wrong", "m1", "pc", Ct);
         Assert.False(wrong.Ok);
         Assert.NotEmpty(wrong.Message);
 
-        var login = await EvveRo.LoginAsync(b, Stand.Email, Stand.Password, "m1", "pc", Ct);
+        var login = await CloudAccount.LoginAsync(b, Stand.Email, Stand.Password, "m1", "pc", Ct);
         Assert.True(login.Ok);
         Assert.False(login.Info.Entitled);
-        var store = new EvveRoStore(b, login.Token);
+        var store = new CloudFilesStore(b, login.Token);
         await Assert.ThrowsAsync<NotEntitledException>(() => store.PutAsync("sets/s1/config", [1], Ct));
 
         await Stand.EntitleAsync(true);
         try
         {
-            Assert.True((await EvveRo.InfoAsync(b, login.Token, activate: true, Ct))!.Entitled);
+            Assert.True((await CloudAccount.InfoAsync(b, login.Token, activate: true, Ct))!.Entitled);
             await store.PutAsync("sets/s1/config", [1], Ct);
             await store.PutAsync("sets/s1/chunks/ab/c d", [2, 3], Ct);
             await store.PutAsync("sets/s1/catalog/0001", [4, 5, 6], Ct);
@@ -75,8 +75,8 @@ public class LanmeLiaCloudTests
         finally { await Stand.EntitleAsync(false); }
 
         // Signed out: the account reads as not entitled and the store asks to sign in again.
-        await EvveRo.LogoutAsync(b, login.Token, Ct);
-        var after = await EvveRo.InfoAsync(b, login.Token, activate: false, Ct);
+        await CloudAccount.LogoutAsync(b, login.Token, Ct);
+        var after = await CloudAccount.InfoAsync(b, login.Token, activate: false, Ct);
         Assert.False(after!.Entitled);
         await Assert.ThrowsAsync<NotEntitledException>(() => store.GetAsync("sets/s1/config", Ct));
     }

@@ -40,7 +40,7 @@ public class AgentConfig
     /// registered.
     /// </summary>
     [JsonIgnore] public bool UsageRegistered => UsageConsentAt.HasValue && UsageEmail.Length > 0;
-    /// <summary>True when the usage register holds OR a EvveRo account is signed in — either proves
+    /// <summary>True when the usage register holds OR a cloud account is signed in — either proves
     /// the customer has an account, which is the condition for sending a free copy.</summary>
     [JsonIgnore] 
     public bool FreeCopyAllowed => UsageRegistered || CloudSignedIn;

@@ -14,7 +14,7 @@ public partial class FileService
     /// token. Returns the problem, or null.</summary>
     public async Task<string?> LoginAsync(string email, string password)
     {
-        var r = await EvveRo.LoginAsync(Config.CloudUrl, email.Trim(), password, _rt.Identity.NodeId, Config.Name, CancellationToken.None);
+        var r = await CloudAccount.LoginAsync(Config.CloudUrl, email.Trim(), password, _rt.Identity.NodeId, Config.Name, CancellationToken.None);
         if (!r.Ok || r.Token.Length == 0)
             return r.Message.Length > 0 ? r.Message : L.T("Sign-in failed.", "Đăng nhập không thành công.");
         Config.CloudTokenProtected = Secret.Protect(r.Token);
@@ -33,7 +33,7 @@ public partial class FileService
     public async Task<FilesAccountInfo?> RefreshAccountAsync(bool discover = false)
     {
         if (!Config.CloudSignedIn) return null;
-        var info = await EvveRo.InfoAsync(Config.CloudUrl, CloudToken, discover, CancellationToken.None);
+        var info = await CloudAccount.InfoAsync(Config.CloudUrl, CloudToken, discover, CancellationToken.None);
         if (info is null) return null;
         if (!info.Ok)
         {
@@ -49,7 +49,7 @@ public partial class FileService
 
     public async Task LogoutAsync()
     {
-        if (Config.CloudSignedIn) await EvveRo.LogoutAsync(Config.CloudUrl, CloudToken, CancellationToken.None);
+        if (Config.CloudSignedIn) await CloudAccount.LogoutAsync(Config.CloudUrl, CloudToken, CancellationToken.None);
         var who = Config.CloudEmail;
         Config.CloudTokenProtected = "";
         Config.CloudEmail = "";
@@ -112,7 +112,7 @@ public partial class FileService
             if (s.Kind == StoreKind.Folder && s.Path.Trim().Length == 0) return L.T("Choose a folder.", "Hãy chọn thư mục.");
             if (s.IsCloudDrive && s.SecretProtected.Length == 0) return L.T("Sign in first.", "Hãy đăng nhập trước.");
             if (s.IsPlain) { await Target(s).CheckAsync(ct); return null; }
-            if (s.Kind == StoreKind.EvveRo && !Config.CloudSignedIn) return L.T("Sign in to your LanmeLia account first.", "Hãy đăng nhập tài khoản LanmeLia trước.");
+            if (s.Kind == StoreKind.Cloud && !Config.CloudSignedIn) return L.T("Sign in to your LanmeLia account first.", "Hãy đăng nhập tài khoản LanmeLia trước.");
             if (s.Kind == StoreKind.S3 && (s.Endpoint.Trim().Length == 0 || s.Bucket.Trim().Length == 0))
                 return L.T("Fill in the endpoint and the bucket.", "Hãy điền endpoint và bucket.");
             await foreach (var _ in Store(s).ListAsync("setlist/", ct)) break;

@@ -141,7 +141,7 @@ public sealed class RepoCrypto
 }
 
 /// <summary>HTTP client for the backup hub: agent auth and Files account queries.</summary>
-public static class EvveRo
+public static class CloudAccount
 {
     public const string DefaultUrl = "https://service.example";
 

@@ -28,7 +28,7 @@ public interface ILockingStore
 /// </summary>
 public enum StoreKind
 {
-    EvveRo = 0,
+    Cloud = 0,
     S3 = 1,
     Folder = 2,
     GoogleDrive = 3,

@@ -35,7 +35,7 @@ public static class ObjectStores
         if (cfg.IsPlain) throw new InvalidOperationException("plain-copy destinations are not object stores");
         // Every kind other than S3 goes to the cloud store.
         IObjectStore s = cfg.Kind != StoreKind.S3
-            ? new EvveRoStore(cloudBaseUrl, cloudToken)
+            ? new CloudFilesStore(cloudBaseUrl, cloudToken)
             : new S3Store(cfg.Endpoint, cfg.Region, cfg.Bucket, cfg.AccessKey, Services.Secret.Unprotect(cfg.SecretProtected));
         // " /pc1/ " becomes "pc1/"; an empty or slash-only prefix leaves the store unwrapped.
         string prefix = (cfg.Prefix ?? "").Trim().Trim('/');

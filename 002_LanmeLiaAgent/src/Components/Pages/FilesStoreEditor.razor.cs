@@ -361,8 +361,8 @@ public class FilesStoreEditor : ComponentBase, IDisposable
         builder.AddAttribute(69, "type", "button");
         builder.AddAttribute(70, "class", "choice");
         builder.AddAttribute(71, "role", "radio");
-        builder.AddAttribute(72, "aria-checked", Checked(StoreKind.EvveRo));
-        builder.AddAttribute(73, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetKind(StoreKind.EvveRo)));
+        builder.AddAttribute(72, "aria-checked", Checked(StoreKind.Cloud));
+        builder.AddAttribute(73, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetKind(StoreKind.Cloud)));
         builder.OpenElement(74, "span");
         builder.AddAttribute(75, "class", "tile tone-blue");
         builder.OpenComponent<Icon>(76);

@@ -11,12 +11,12 @@ namespace LanmeLia.Core.Files;
 /// Object store backed by LanmeLia Cloud (/v1/files/…). Every request carries the account token as a bearer
 /// token, and a write refused for the plan's storage cap surfaces as a quota error.
 /// </summary>
-public sealed class EvveRoStore : IObjectStore
+public sealed class CloudFilesStore : IObjectStore
 {
     private readonly string _base;
     private readonly string _token;
 
-    public EvveRoStore(string baseUrl, string token)
+    public CloudFilesStore(string baseUrl, string token)
     {
         // The trailing "/" is trimmed because every path appended to the base starts with "/".
         _base = string.IsNullOrWhiteSpace(baseUrl) ? "https://files-api.example" : baseUrl.TrimEnd('/');
