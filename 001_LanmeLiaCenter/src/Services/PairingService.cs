@@ -123,7 +123,7 @@ public class PairingService
     public (string Name, string Code, DateTime At, string AgentId)? LastPaired { get; private set; }
 
     /// <summary>Ghép cặp: Center gọi Agent (chiều cũ) bằng mã đang hiển thị trên Agent.</summary>
-    public async Task<(bool Ok, string Message, string? ConfirmCode)> PairWithAgentAsync(
+    public async Task<(bool Ok, string Message, string? AgentId)> PairWithAgentAsync(
         string agentUrl, string code, CancellationToken ct = default)
     {
         // This path checks slots before the agent's id is known, so a known agent being paired
