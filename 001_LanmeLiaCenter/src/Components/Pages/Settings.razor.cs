@@ -126,9 +126,18 @@ public partial class Settings
     [Inject] private RestoreService Restore { get; set; } = default!;
 
     /// <summary>
-    /// The checks that run before Save and the test buttons apply the form; gives the message of
-    /// the first failed check, or null.
+    /// The checks that run before Save and the test buttons apply the form. The first failed check
+    /// is shown under the form and given back as the failed result; null when all pass.
     /// </summary>
+    private UiFeedback.Result? Refused()
+    {
+        var bad = Invalid();
+        if (bad == null) return null;
+        msg = bad;
+        msgOk = false;
+        return UiFeedback.Result.Fail(L.T("Not saved", "Chưa lưu được"), bad);
+    }
+
     private string? Invalid()
     {
         if (Util.ParseHm(c.Verify.At) == null)
@@ -155,13 +164,7 @@ public partial class Settings
         WorkingText = L.T("Saving settings…", "Đang lưu cài đặt…"),
     }, () =>
     {
-        var bad = Invalid();
-        if (bad != null)
-        {
-            msg = bad;
-            msgOk = false;
-            return UiFeedback.Result.Fail(L.T("Not saved", "Chưa lưu được"), bad);
-        }
+        if (Refused() is { } refused) return refused;
         Apply();
         // A plain save gives no detail text; pending or restart notices are passed on.
         return UiFeedback.Result.Success(L.T("Settings saved", "Đã lưu cài đặt"),
@@ -178,13 +181,7 @@ public partial class Settings
     }, async () =>
     {
         // Saves first so the test uses what is on the form.
-        var bad = Invalid();
-        if (bad != null)
-        {
-            msg = bad;
-            msgOk = false;
-            return UiFeedback.Result.Fail(L.T("Not saved", "Chưa lưu được"), bad);
-        }
+        if (Refused() is { } refused) return refused;
         Apply();
         (dbOk, dbMsg) = await Restore.TestLocalDbAsync();
         return dbOk
@@ -200,13 +197,7 @@ public partial class Settings
         WorkingText = L.T("Sending a test message…", "Đang gửi tin thử…"),
     }, async () =>
     {
-        var bad = Invalid();
-        if (bad != null)
-        {
-            msg = bad;
-            msgOk = false;
-            return UiFeedback.Result.Fail(L.T("Not saved", "Chưa lưu được"), bad);
-        }
+        if (Refused() is { } refused) return refused;
         Apply();
         var ok = await Telegram.SendAsync(Secret.Unprotect(Rt.Config.Telegram.BotTokenProtected),
             Rt.Config.Telegram.ChatId, L.F("LanmeLia · {0}: test message OK", "LanmeLia · {0}: gửi thử OK", Rt.Config.Name));
